@@ -1,0 +1,9 @@
+namespace PelbeNia.Scanner.App.Views;
+
+public partial class ProgressView : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Loads the XAML only. Behaviour comes from the bound DataContext.
+    /// </summary>
+    public ProgressView() => InitializeComponent();
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace PelbeNia.Scanner.Logging;
+
+/// <summary>
+/// Structured, diagnostics-only log abstraction (research Item 7). Does NOT reuse
+/// the existing evidence-file writer. Every implementation passes log output through
+/// <see cref="LogSanitizer"/> before anything is persisted (FR-010, SC-011).
+/// </summary>
+public interface ISanitizedLogger
+{
+    void Log(LogSeverity severity, string component, string eventCode, string message, string? correlationId = null, Exception? exception = null);
+}
+
+/// <summary>
+/// Written to the log by name, so renaming a member changes the log format.
+/// </summary>
+public enum LogSeverity
+{
+    Debug,
+    Info,
+    Warning,
+    Error
+}
