@@ -356,14 +356,14 @@ public sealed class MockScannerApiClient : IScannerApiClient
         session.LastIdempotencyKey = request.IdempotencyKey;
         // This records only that a hash was supplied; the hash is never compared with the body.
         session.LastHashVerified = request.ContentHash is not null;
-        session.CurrentStatus = SessionStatus.ReadyToGenerate;
+        session.CurrentStatus = SessionStatus.AssessmentUploaded;
 
         var response = new CompleteUploadResponse
         {
             Success = true,
             ReceiptId = receiptId,
             AlreadyProcessed = false,
-            SessionStatus = SessionStatus.ReadyToGenerate,
+            SessionStatus = SessionStatus.AssessmentUploaded,
             Message = "Assessment data received. Session closed.",
             CustomerId = session.CustomerId,
             ProjectId = session.ProjectId,
@@ -418,7 +418,7 @@ public sealed class MockScannerApiClient : IScannerApiClient
             Success = true,
             UploadReceived = uploadReceived,
             HashVerified = session.LastHashVerified,
-            ProcessingStatus = uploadReceived ? ProcessingStatus.Pending : ProcessingStatus.NotFound,
+            ProcessingStatus = uploadReceived ? ProcessingStatus.Processed : ProcessingStatus.AwaitingUpload,
             SessionStatus = session.CurrentStatus,
             ReceiptId = session.ReceiptId,
         });
@@ -453,7 +453,7 @@ public sealed class MockScannerApiClient : IScannerApiClient
                 PollsUntilResolved = pollsUntilResolved,
                 ScanSessionId = scanSessionId,
                 ScanScope = ScanScope.Location,
-                CollectionSource = CollectionSource.NetworkScan,
+                CollectionSource = CollectionSource.TechnicianDevice,
                 CreateCustomerDevice = false,
                 TenantDisplayName = "Contoso Managed Services",
                 CustomerDisplayName = "Example Customer, Inc.",
@@ -485,8 +485,8 @@ public sealed class MockScannerApiClient : IScannerApiClient
             Scenario = scenario,
             PollsUntilResolved = pollsUntilResolved,
             ScanSessionId = scanSessionId,
-            ScanScope = ScanScope.DeviceDiscovery,
-            CollectionSource = CollectionSource.ActiveScan,
+            ScanScope = ScanScope.Device,
+            CollectionSource = CollectionSource.CustomerDevice,
             CreateCustomerDevice = true,
             TenantDisplayName = "Contoso Managed Services",
             CustomerDisplayName = "Example Customer, Inc.",
@@ -521,7 +521,7 @@ public sealed class MockScannerApiClient : IScannerApiClient
             session.UploadTokenExpiresAt = scenario == MockScenario.UploadTokenExpiredAtUpload
                 ? now.AddSeconds(1)
                 : now.AddMinutes(60);
-            session.CurrentStatus = SessionStatus.Authorized;
+            session.CurrentStatus = SessionStatus.Paired;
         }
 
         // The raw token is handed out once. Later authorized polls return a null UploadToken,
@@ -553,7 +553,7 @@ public sealed class MockScannerApiClient : IScannerApiClient
             SupportedSchemaVersion = SupportedSchemaVersion,
             MinimumScannerVersion = MinimumScannerVersion,
             LatestScannerVersion = LatestScannerVersion,
-            ScannerCompatibilityStatus = ScannerCompatibilityStatus.Current,
+            ScannerCompatibilityStatus = ScannerCompatibilityStatus.Supported,
             CheckInIntervalSeconds = session.CheckInIntervalSeconds,
         };
     }

@@ -75,12 +75,12 @@ public abstract class CollectorBase : ICollector
         // and data was returned.
         if (outcome.Errors.Count > 0)
         {
-            return CollectorStatus.FailedPartial;
+            return CollectorStatus.Failed;
         }
         if (outcome.Warnings.Count > 0)
         {
-            return CollectorStatus.SucceededWithWarnings;
+            return CollectorStatus.CompletedWithWarnings;
         }
-        return CollectorStatus.Succeeded;
+        return CollectorStatus.Completed;
     }
 }

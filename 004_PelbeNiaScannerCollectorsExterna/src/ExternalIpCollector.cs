@@ -347,7 +347,7 @@ public sealed class ExternalIpCollectorMetadata : ICollectorMetadata
     public string CleanupRequirements =>
         "None — no files are written and no persistent state is modified; only outbound HTTPS GETs are made.";
 
-    public ScanScope Scope => ScanScope.System;
+    public ScanScope Scope => ScanScope.Location;
 
     public IReadOnlyList<string> PotentialEdrSensitiveActions { get; } =
     [

@@ -35,7 +35,7 @@ public sealed class NetworkCollectorMetadata : ICollectorMetadata
     /// </summary>
     public bool StandardUserSupported => true;
 
-    public ScanScope Scope => ScanScope.Network;
+    public ScanScope Scope => ScanScope.Location;
 
     /// <summary>
     /// Windows-only because ArpCacheReader calls iphlpapi.dll directly through P/Invoke.

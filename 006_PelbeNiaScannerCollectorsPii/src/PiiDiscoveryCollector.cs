@@ -431,7 +431,7 @@ public sealed class PiiDiscoveryCollectorMetadata : ICollectorMetadata
 
     public string CleanupRequirements => "None — read-only filename/metadata enumeration only; no file is ever opened, no content is read, no hash is computed, nothing is written or modified.";
 
-    public PelbeNia.Scanner.Contracts.Session.ScanScope Scope => PelbeNia.Scanner.Contracts.Session.ScanScope.SystemWide;
+    public PelbeNia.Scanner.Contracts.Session.ScanScope Scope => PelbeNia.Scanner.Contracts.Session.ScanScope.Device;
 
     public IReadOnlyList<string> SupportedOperatingSystems { get; } =
     [

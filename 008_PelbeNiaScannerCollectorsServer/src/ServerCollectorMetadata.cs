@@ -73,7 +73,7 @@ internal sealed class ServerCollectorMetadata : ICollectorMetadata
     ];
 
     /// <inheritdoc />
-    public ScanScope Scope => ScanScope.AdministrativeTarget;
+    public ScanScope Scope => ScanScope.Device;
 
     /// <inheritdoc />
     public IReadOnlyList<string> Dependencies { get; } =

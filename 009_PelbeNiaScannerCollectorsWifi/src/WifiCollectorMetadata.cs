@@ -24,7 +24,7 @@ public sealed class WifiCollectorMetadata : ICollectorMetadata
     /// notifications must keep unregistering before the handle closes.
     /// </summary>
     public string CleanupRequirements => "None — read-only. The only OS-level side effect is a WlanRegisterNotification subscription, which is unregistered before the WLAN client handle is closed on every run.";
-    public ScanScope Scope => ScanScope.Shared;
+    public ScanScope Scope => ScanScope.Location;
 
     public IReadOnlyList<string> SupportedOperatingSystems { get; } = ["Windows 10", "Windows 11"];
     /// <summary>

@@ -64,8 +64,8 @@ public sealed class CheckInScheduler
                 // on the final status.
                 onResponse(response);
 
-                // Any status other than Active ends polling for good; nothing restarts it.
-                if (response.SessionStatus != SessionStatus.Active)
+                // Any status other than Paired ends polling for good; nothing restarts it.
+                if (response.SessionStatus != SessionStatus.Paired)
                 {
                     _logger.Info(nameof(CheckInScheduler), "CHECK_IN_STOP_REQUESTED", $"Server reports session_status={response.SessionStatus}; stopping check-ins.", scanSessionId);
                     return;

@@ -35,17 +35,17 @@ public static class CollectorRegistry
         ExternalIpCollector externalIpCollector,
         PiiDiscoveryCollector piiDiscoveryCollector)
     {
-        // Wifi and WifiScan share one collector instance, so requesting both runs the same
+        // WifiSnapshot and WifiWalkthrough share one collector instance, so requesting both runs the same
         // collector twice in one session.
         return new Dictionary<ScanProfile, IReadOnlyList<ICollector>>
         {
-            [ScanProfile.Workstation]     = new ICollector[] { workstationCollector },
-            [ScanProfile.Server]          = new ICollector[] { serverCollector },
-            [ScanProfile.Network]         = new ICollector[] { networkCollector },
-            [ScanProfile.Wifi]            = new ICollector[] { wifiCollector },
-            [ScanProfile.WifiScan]        = new ICollector[] { wifiCollector },
-            [ScanProfile.ExternalIp]      = new ICollector[] { externalIpCollector },
-            [ScanProfile.PiiDiscovery]    = new ICollector[] { piiDiscoveryCollector },
+            [ScanProfile.WorkstationStandard] = new ICollector[] { workstationCollector },
+            [ScanProfile.ServerStandard] = new ICollector[] { serverCollector },
+            [ScanProfile.NetworkDiscovery] = new ICollector[] { networkCollector },
+            [ScanProfile.WifiSnapshot] = new ICollector[] { wifiCollector },
+            [ScanProfile.WifiWalkthrough] = new ICollector[] { wifiCollector },
+            [ScanProfile.ExternalIpDetection] = new ICollector[] { externalIpCollector },
+            [ScanProfile.PiiFilenameDiscovery] = new ICollector[] { piiDiscoveryCollector },
         };
     }
 }

@@ -204,8 +204,8 @@ public sealed class ScanOrchestrator
 
                 switch (result.Status)
                 {
-                    case CollectorStatus.Success:
-                    case CollectorStatus.Partial:
+                    case CollectorStatus.Completed:
+                    case CollectorStatus.CompletedWithWarnings:
                         // Partial results count as "collected with warnings" — completed here rather
                         // than failed, with the warnings recorded separately below so the operator
                         // still sees what was incomplete.

@@ -239,15 +239,15 @@ public sealed class MainViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Example: [WifiAssessment, WifiAssessmentOnly] is true; [WifiAssessment, any other profile]
+    /// Example: [WifiSnapshot, WifiWalkthrough] is true; [WifiSnapshot, any other profile]
     /// is false.
     /// </summary>
     private static bool IsTechnicianWifiOnlySession(
         IReadOnlyList<PelbeNia.Scanner.Contracts.Session.ScanProfile> authorizedProfiles)
         => authorizedProfiles.Count > 0
            && authorizedProfiles.All(p => p is
-               PelbeNia.Scanner.Contracts.Session.ScanProfile.WifiAssessment
-               or PelbeNia.Scanner.Contracts.Session.ScanProfile.WifiAssessmentOnly);
+               PelbeNia.Scanner.Contracts.Session.ScanProfile.WifiSnapshot
+               or PelbeNia.Scanner.Contracts.Session.ScanProfile.WifiWalkthrough);
 
     /// <summary>
     /// Unmapped or null join states produce null rather than "unknown", so the field is left out

@@ -93,8 +93,8 @@ public sealed class ConsentViewModel : ViewModelBase
         CustomerDisplayName = grant.CustomerDisplayName;
         LocationDisplayName = grant.LocationDisplayName;
         MachineLabel = grant.MachineLabel;
-        // Every scope other than ThisComputer gets the location wording.
-        ScanScopeDescription = grant.ScanScope == ScanScope.ThisComputer
+        // Every scope other than Device gets the location wording.
+        ScanScopeDescription = grant.ScanScope == ScanScope.Device
             ? "This computer (device inventory)"
             : "This location (network / Wi-Fi assessment only — no device record will be created)";
         RequestedScanTypes = authorizedScanProfiles.Select(p => p.ToString()).ToArray();
