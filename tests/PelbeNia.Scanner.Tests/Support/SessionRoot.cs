@@ -44,3 +44,10 @@ public static class MockSessions
         return await api.PollDeviceSessionAsync(new PollDeviceSessionRequest { DeviceSessionId = created.DeviceSessionId, DeviceCode = created.DeviceCode }, CancellationToken.None);
     }
 }
+
+/// <summary>Real time, except that every delay is over at once, so polling tests need not wait.</summary>
+public sealed class InstantDelays : TimeProvider
+{
+    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
+        base.CreateTimer(callback, state, TimeSpan.Zero, period);
+}
