@@ -120,6 +120,11 @@ public sealed class EventLogSummaryReader
             // become an unreadable result rather than propagating.
             return EventLogSummary.Unavailable(logName, ex.Message);
         }
+        catch (PlatformNotSupportedException ex)
+        {
+            // The event-log API exists only on Windows.
+            return EventLogSummary.Unavailable(logName, ex.Message);
+        }
     }
 
     /// <summary>
