@@ -23,7 +23,7 @@ public sealed class WifiCollector : CollectorBase
         using var sampler = new WifiSampler();
 
         WifiSnapshotResult result = await sampler
-            .CaptureAsync(includePacketLoss: true, packetLossPingCount: SnapshotPacketLossPingCount, cancellationToken: context.CancellationToken)
+            .CaptureAsync(includePacketLossBurst: true, packetLossPingCount: SnapshotPacketLossPingCount, locationMarker: null, cancellationToken: context.CancellationToken)
             .ConfigureAwait(false);
 
         // Notes come back even on a full run, so any surviving note turns the outcome into a

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using PelbeNia.Scanner.Collectors.Wifi.Interop;
 using PelbeNia.Scanner.Collectors.Wifi.Network;
 using PelbeNia.Scanner.Collectors.Wifi.Radio;
@@ -6,87 +5,146 @@ using PelbeNia.Scanner.Collectors.Wifi.Radio;
 namespace PelbeNia.Scanner.Collectors.Wifi;
 
 /// <summary>
-/// Owns one native WLAN client handle for the duration of a survey and exposes the one-shot
-/// snapshot used by the Wi-Fi collector.
+/// Full Wi-Fi sampling pipeline -> <see cref="WifiSnapshotResult"/>:
+/// wireless interface enumeration, current connection (SSID/BSSID/signal/channel/frequency/radio/encryption/rates),
+/// visible SSID/BSSID networks, channel usage, gateway latency + optional packet-loss burst.
+///
+/// Skips gracefully when no Wi-Fi adapter is available or the WLAN query fails.
 /// </summary>
 public sealed class WifiSampler : IDisposable
 {
-    /// <summary>
-    /// All native queries go through one handle opened per capture, so handle lifetime is the
-    /// capture call.
-    /// </summary>
-    private readonly WlanNativeApi _api = new();
-    private readonly GatewayLatencyProbe _latencyProbe = new();
-    private readonly PacketLossProbe _packetLossProbe = new();
+    private readonly IWlanClient _wlanClient;
+    private readonly IGatewayPinger _gatewayPinger;
 
-    /// <summary>Snapshot mode: gateway latency is sampled once (on demand) instead of from a background loop.</summary>
-    public async Task<WifiSnapshotResult> CaptureAsync(
-        bool includePacketLoss,
-        int packetLossPingCount,
-        TimeSpan? pingTimeout = null,
-        CancellationToken cancellationToken = default)
+    public WifiSampler()
+        : this(new WlanClient(), new GatewayPinger())
     {
-        // One timestamp for the whole snapshot; per-sample times are taken later and can differ.
-        DateTimeOffset now = DateTimeOffset.Now;
+    }
+
+    /// <summary>
+    /// The sampler owns the WLAN client it is given and disposes it in Dispose.
+    /// </summary>
+    public WifiSampler(IWlanClient wlanClient, IGatewayPinger gatewayPinger)
+    {
+        _wlanClient = wlanClient;
+        _gatewayPinger = gatewayPinger;
+    }
+
+    /// <summary>Diagnostic: the native notification count reported by the WLAN client.</summary>
+    public int NativeNotificationCount => _wlanClient.NativeNotificationCount;
+
+    public async Task<WifiSnapshotResult> CaptureAsync(
+        bool includePacketLossBurst,
+        int packetLossPingCount,
+        string? locationMarker,
+        CancellationToken cancellationToken)
+    {
+        // One timestamp stamps both the snapshot and the current-connection sample, so they always
+        // agree.
+        var capturedAt = DateTimeOffset.UtcNow;
         var notes = new List<string>();
 
-        // The handle is disposed on every exit, including the early return and any exception from
-        // the pings.
-        using var handle = _api.OpenHandle();
-        IReadOnlyList<WifiInterfaceSummary> interfaceSummaries = new List<WifiInterfaceSummary>();
-
-        try
+        // Failed or empty enumeration returns early with HasWirelessInterface false, so no gateway
+        // latency or packet loss is measured.
+        var enumerateResult = _wlanClient.EnumerateInterfaces();
+        if (!enumerateResult.Succeeded)
         {
-            // Only InvalidOperationException is turned into a note; other exceptions propagate to
-            // the collector.
-            interfaceSummaries = handle.EnumerateInterfaces();
-        }
-        catch (InvalidOperationException ex)
-        {
-            notes.Add($"Interface enumeration failed: {ex.Message}");
-        }
-
-        // An enumeration failure also lands here, and the failure note is then replaced by the
-        // single "no interface" note.
-        if (interfaceSummaries.Count == 0)
-        {
+            notes.Add(
+                $"No wireless interface available on this machine (WLAN AutoConfig unavailable: {enumerateResult.ErrorMessage ?? "query failed"}).");
             return new WifiSnapshotResult
             {
-                CapturedAt = now,
+                CapturedAt = capturedAt,
                 HasWirelessInterface = false,
-                Notes = new[] { "No wireless interface available." }
+                Notes = notes
             };
         }
 
-        // Interface ids must parse as GUIDs; a bad id throws FormatException and aborts the
-        // capture.
-        WifiSignalSample? signal = CreateSignalSample(handle, Guid.Parse(interfaceSummaries[0].InterfaceId), includeLocationMarker: false, notes);
-        IReadOnlyList<WifiVisibleNetwork> visibleNetworks = GetVisibleNetworks(handle, Guid.Parse(interfaceSummaries[0].InterfaceId), notes);
-        IReadOnlyList<WifiVisibleBssid> visibleBssids = GetVisibleBssids(handle, Guid.Parse(interfaceSummaries[0].InterfaceId), notes);
-        // Channel usage is derived only from the BSS list, so a failed BSS query gives empty usage
-        // with no extra note.
-        IReadOnlyList<WifiChannelUsage> channelUsage = WifiChannelUsageAnalyzer.Compute(visibleBssids);
+        // A successful query with a null list is treated as zero adapters.
+        var interfaces = enumerateResult.Value ?? Array.Empty<WlanInterfaceInfo>();
+        if (interfaces.Count == 0)
+        {
+            notes.Add("No wireless interface available on this machine (WLAN AutoConfig reports zero adapters).");
+            return new WifiSnapshotResult
+            {
+                CapturedAt = capturedAt,
+                HasWirelessInterface = false,
+                Notes = notes
+            };
+        }
 
-        // No gateway address still goes to the probe; a null result there also skips the
-        // packet-loss burst below.
-        GatewayLatencySample? latency = await _latencyProbe
-            .PingAsync(GatewayLatencyProbe.TryGetDefaultGatewayAddress(), pingTimeout ?? TimeSpan.FromSeconds(2), cancellationToken)
-            .ConfigureAwait(false);
+        // Summaries cover every adapter, but all later queries use only the primary one.
+        var interfaceSummaries = interfaces.Select(i => new WifiInterfaceSummary
+        {
+            InterfaceId = i.InterfaceGuid.ToString(),
+            Description = i.Description,
+            StateDescription = WifiRadioMapper.DescribeInterfaceState(i.StateCode)
+        }).ToArray();
 
-        // The gateway is looked up again here and assumed non-null because a latency sample
-        // exists; a route change between lookups breaks that assumption.
-        PacketLossSample? packetLoss = includePacketLoss && latency is not null
-            ? await _packetLossProbe
-                .MeasureAsync(GatewayLatencyProbe.TryGetDefaultGatewayAddress()!, packetLossPingCount, pingTimeout ?? TimeSpan.FromSeconds(1), cancellationToken)
-                .ConfigureAwait(false)
-            : null;
+        // Prefer a connected interface (state 1 = connected) as the primary `current_connection` source;
+        // fall back to the first enumerated adapter.
+        var primaryInterface = interfaces.FirstOrDefault(i => i.StateCode == 1u)
+            ?? interfaces[0];
+
+        // A failure here, or in the two list queries below, does not abort the capture. Each adds
+        // a note and leaves its part null or empty.
+        var connectionResult = _wlanClient.GetCurrentConnection(primaryInterface.InterfaceGuid);
+        if (!connectionResult.Succeeded)
+        {
+            notes.Add($"Current-connection query unavailable: {connectionResult.ErrorMessage ?? "query failed"}.");
+        }
+
+        // Starts empty so that a failed BSS query still gives an empty list. The signal sample
+        // then falls back to the quality estimate.
+        IReadOnlyList<WlanBssEntryInfo> bssEntries = Array.Empty<WlanBssEntryInfo>();
+        var bssResult = _wlanClient.GetBssEntries(primaryInterface.InterfaceGuid);
+        if (!bssResult.Succeeded)
+        {
+            notes.Add($"Visible BSSID list unavailable: {bssResult.ErrorMessage ?? "query failed"}.");
+        }
+        else
+        {
+            bssEntries = bssResult.Value ?? Array.Empty<WlanBssEntryInfo>();
+        }
+
+        var networkResult = _wlanClient.GetAvailableNetworks(primaryInterface.InterfaceGuid);
+        if (!networkResult.Succeeded)
+        {
+            notes.Add($"Visible network list unavailable: {networkResult.ErrorMessage ?? "query failed"}.");
+        }
+
+        var availableNetworks = networkResult.Succeeded
+            ? networkResult.Value ?? Array.Empty<WlanAvailableNetworkInfo>()
+            : Array.Empty<WlanAvailableNetworkInfo>();
+        var visibleNetworks = availableNetworks.Select(BuildVisibleNetwork).ToArray();
+        var visibleBssids = bssEntries.Select(BuildVisibleBssid).ToArray();
+
+        var channelUsage = BuildChannelUsage(visibleBssids);
+
+        WifiSignalSample? currentConnection = null;
+        var connectionInfo = connectionResult.Succeeded ? connectionResult.Value : null;
+        if (connectionInfo is not null)
+        {
+            currentConnection = BuildSignalSample(primaryInterface.InterfaceGuid, connectionInfo, bssEntries, capturedAt, locationMarker);
+        }
+
+        // The gateway is looked up and pinged even when the primary adapter has no current
+        // connection.
+        var gatewayIp = _gatewayPinger.DiscoverDefaultGateway(primaryInterface.InterfaceGuid);
+        var latency = await _gatewayPinger.MeasureLatencyAsync(gatewayIp, cancellationToken).ConfigureAwait(false);
+
+        PacketLossSample? packetLoss = null;
+        // The packet-loss burst runs only on request and uses the caller's ping count unchanged.
+        if (includePacketLossBurst)
+        {
+            packetLoss = await _gatewayPinger.MeasurePacketLossAsync(gatewayIp, packetLossPingCount, cancellationToken).ConfigureAwait(false);
+        }
 
         return new WifiSnapshotResult
         {
-            CapturedAt = now,
+            CapturedAt = capturedAt,
             HasWirelessInterface = true,
             Interfaces = interfaceSummaries,
-            CurrentConnection = signal,
+            CurrentConnection = currentConnection,
             VisibleNetworks = visibleNetworks,
             VisibleBssids = visibleBssids,
             ChannelUsage = channelUsage,
@@ -96,73 +154,137 @@ public sealed class WifiSampler : IDisposable
         };
     }
 
-    private WifiSignalSample CreateSignalSample(WlanClientHandle handle, Guid interfaceGuid, bool includeLocationMarker, List<string> notes)
+    private static WifiSignalSample BuildSignalSample(
+        Guid interfaceGuid,
+        WlanConnectionInfo connectionInfo,
+        IReadOnlyList<WlanBssEntryInfo> bssEntries,
+        DateTimeOffset timestamp,
+        string? locationMarker)
     {
+        // BSSIDs are matched case-insensitively. With no match, dBm is estimated from quality and
+        // flagged as not direct, and band, channel and frequency stay null.
+        var matchingEntry = connectionInfo.Bssid is null
+            ? null
+            : bssEntries.FirstOrDefault(e => string.Equals(e.Bssid, connectionInfo.Bssid, StringComparison.OrdinalIgnoreCase));
+
+        int? estimatedDbm;
+        bool saysDirectRssi;
+        if (matchingEntry is not null)
+        {
+            estimatedDbm = matchingEntry.RssiDbm;
+            saysDirectRssi = true;
+        }
+        else
+        {
+            estimatedDbm = EstimateDbmFromQuality(connectionInfo.SignalQualityPercent);
+            saysDirectRssi = false;
+        }
+
+        var (band, channel) = matchingEntry is null
+            ? (null, null)
+            : WifiRadioMapper.DescribeChannel(matchingEntry.ChannelCenterFrequencyKHz);
+        // A zero center frequency means unknown and gives null rather than 0 MHz. A non-zero value
+        // is divided by 1000, so 2437000 kHz becomes 2437.0.
+        double? frequencyMHz = matchingEntry is null || matchingEntry.ChannelCenterFrequencyKHz == 0
+            ? null
+            : matchingEntry.ChannelCenterFrequencyKHz / 1000.0;
+
+        // IsConnected is always true here, because this sample is only built when connection info
+        // was returned.
         return new WifiSignalSample
         {
-            Timestamp = DateTimeOffset.Now,
-            IsConnected = handle.IsInterfaceConnected(interfaceGuid),
+            Timestamp = timestamp,
+            IsConnected = true,
             InterfaceId = interfaceGuid.ToString(),
-            Ssid = handle.TryGetCurrentSsid(interfaceGuid),
-            Bssid = handle.TryGetCurrentBssid(interfaceGuid),
-            SignalQualityPercent = handle.TryGetCurrentSignalQuality(interfaceGuid),
-            EstimatedSignalStrengthDbm = handle.TryGetCurrentRssiDbm(interfaceGuid),
-            DbmFromDirectRssiReading = handle.TryGetCurrentRssiDbm(interfaceGuid) is not null,
-            RadioTypeCode = handle.TryGetCurrentPhyTypeCode(interfaceGuid, notes),
-            RadioType = handle.TryGetCurrentPhyType(interfaceGuid),
-            Channel = handle.TryGetCurrentChannel(interfaceGuid),
-            FrequencyMHz = handle.TryGetCurrentFrequencyMhz(interfaceGuid, notes),
-            Band = handle.TryGetCurrentBand(interfaceGuid, notes),
-            AuthAlgorithmCode = handle.TryGetCurrentAuthAlgorithmCode(interfaceGuid, notes),
-            AuthenticationType = handle.TryGetCurrentAuthenticationType(interfaceGuid, notes),
-            CipherAlgorithmCode = handle.TryGetCurrentCipherAlgorithmCode(interfaceGuid, notes),
-            EncryptionType = handle.TryGetCurrentEncryptionType(interfaceGuid, notes),
-            ReceiveRateKbps = handle.TryGetCurrentReceiveRateKbps(interfaceGuid, notes),
-            TransmitRateKbps = handle.TryGetCurrentTransmitRateKbps(interfaceGuid, notes),
-            LocationMarker = null
+            Ssid = connectionInfo.Ssid,
+            Bssid = connectionInfo.Bssid,
+            SignalQualityPercent = connectionInfo.SignalQualityPercent,
+            EstimatedSignalStrengthDbm = estimatedDbm,
+            DbmFromDirectRssiReading = saysDirectRssi,
+            RadioTypeCode = connectionInfo.PhyTypeCode,
+            RadioType = WifiRadioMapper.DescribeRadioType(connectionInfo.PhyTypeCode),
+            Channel = channel,
+            FrequencyMHz = frequencyMHz,
+            Band = band,
+            AuthAlgorithmCode = connectionInfo.AuthAlgorithmCode,
+            AuthenticationType = WifiRadioMapper.DescribeAuthAlgorithm(connectionInfo.AuthAlgorithmCode),
+            CipherAlgorithmCode = connectionInfo.CipherAlgorithmCode,
+            EncryptionType = WifiRadioMapper.DescribeCipherAlgorithm(connectionInfo.CipherAlgorithmCode),
+            ReceiveRateKbps = connectionInfo.ReceiveRateKbps,
+            TransmitRateKbps = connectionInfo.TransmitRateKbps,
+            LocationMarker = locationMarker
         };
     }
 
-    private static IReadOnlyList<WifiVisibleNetwork> GetVisibleNetworks(WlanClientHandle handle, Guid interfaceGuid, List<string> notes)
+    private static int EstimateDbmFromQuality(uint? qualityPercent)
     {
-        // A zero pointer means the query failed and noted why; nothing needs freeing then.
-        IntPtr listPointer = handle.TryGetAvailableNetworksPointer(interfaceGuid, notes);
-        if (listPointer == IntPtr.Zero)
+        // Missing quality is reported as the floor of the range (-100 dBm), not as null.
+        if (qualityPercent is null)
         {
-            return Array.Empty<WifiVisibleNetwork>();
+            return -100;
         }
-
-        try
-        {
-            return handle.ReadAvailableNetworks(listPointer);
-        }
-        finally
-        {
-            // Native list memory is freed even if reading it throws, so the read must finish
-            // copying before this runs.
-            WlanNativeApi.FreeMemory(listPointer);
-        }
+        // Maps quality linearly onto -100..-50 dBm as quality/2 - 100, then clamps. For example,
+        // 100% gives -50, 60% gives -70 and 0% gives -100. Quality above 100 is capped first, so
+        // it never yields more than -50.
+        return Math.Clamp((int)(Math.Clamp(qualityPercent.Value, 0u, 100u) / 2.0) - 100, -100, -50);
     }
 
-    private static IReadOnlyList<WifiVisibleBssid> GetVisibleBssids(WlanClientHandle handle, Guid interfaceGuid, List<string> notes)
+    private static WifiVisibleBssid BuildVisibleBssid(WlanBssEntryInfo entry)
     {
-        IntPtr listPointer = handle.TryGetNetworkBssListPointer(interfaceGuid, notes);
-        if (listPointer == IntPtr.Zero)
+        var (band, channel) = WifiRadioMapper.DescribeChannel(entry.ChannelCenterFrequencyKHz);
+        double? frequencyMHz = entry.ChannelCenterFrequencyKHz == 0 ? null : entry.ChannelCenterFrequencyKHz / 1000.0;
+        return new WifiVisibleBssid
         {
-            return Array.Empty<WifiVisibleBssid>();
-        }
+            Ssid = entry.Ssid,
+            Bssid = entry.Bssid,
+            RadioTypeCode = entry.PhyTypeCode,
+            RadioType = WifiRadioMapper.DescribeRadioType(entry.PhyTypeCode),
+            EstimatedSignalStrengthDbm = entry.RssiDbm,
+            SignalQualityPercent = entry.LinkQualityPercent,
+            Channel = channel,
+            FrequencyMHz = frequencyMHz,
+            Band = band
+        };
+    }
 
-        try
+    private static WifiVisibleNetwork BuildVisibleNetwork(WlanAvailableNetworkInfo network)
+    {
+        return new WifiVisibleNetwork
         {
-            return handle.ReadBssList(listPointer);
-        }
-        finally
-        {
-            WlanNativeApi.FreeMemory(listPointer);
-        }
+            Ssid = network.Ssid,
+            BssidCount = network.NumberOfBssids,
+            Connectable = network.Connectable,
+            SignalQualityPercent = network.SignalQualityPercent,
+            SecurityEnabled = network.SecurityEnabled,
+            AuthAlgorithmCode = network.AuthAlgorithmCode,
+            AuthenticationType = WifiRadioMapper.DescribeAuthAlgorithm(network.AuthAlgorithmCode),
+            CipherAlgorithmCode = network.CipherAlgorithmCode,
+            EncryptionType = WifiRadioMapper.DescribeCipherAlgorithm(network.CipherAlgorithmCode)
+        };
+    }
+
+    private static IReadOnlyList<WifiChannelUsage> BuildChannelUsage(IReadOnlyList<WifiVisibleBssid> visibleBssids)
+    {
+        // Only BSSIDs with both channel and band are counted. Grouping on the pair keeps the same
+        // channel number in different bands apart. The count is per BSSID, so one SSID with
+        // several access points on a channel counts several times.
+        return visibleBssids
+            .Where(b => b.Channel is not null && b.Band is not null)
+            .GroupBy(b => (b.Channel!.Value, b.Band!))
+            .Select(g => new WifiChannelUsage
+            {
+                Channel = g.Key.Item1,
+                Band = g.Key.Item2,
+                VisibleNetworkCount = g.Count()
+            })
+            .OrderBy(c => c.Band)
+            .ThenBy(c => c.Channel)
+            .ToArray();
     }
 
     public void Dispose()
     {
+        // Only the WLAN client is disposed. The gateway pinger is left as it is.
+        _wlanClient.Dispose();
     }
 }

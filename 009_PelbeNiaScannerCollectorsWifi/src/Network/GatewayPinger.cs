@@ -104,7 +104,7 @@ public sealed class GatewayPinger : IGatewayPinger
         }
     }
 
-    public async Task<GatewayLatencySample> MeasureLatencyAsync(string gatewayIpAddress, CancellationToken cancellationToken)
+    public async Task<GatewayLatencySample> MeasureLatencyAsync(string? gatewayIpAddress, CancellationToken cancellationToken)
     {
         // Taken before any ping, so the sample time marks when measurement started, not when the
         // reply came back.
@@ -157,7 +157,7 @@ public sealed class GatewayPinger : IGatewayPinger
         }
     }
 
-    public async Task<PacketLossSample> MeasurePacketLossAsync(string gatewayIpAddress, int pingCount, CancellationToken cancellationToken)
+    public async Task<PacketLossSample> MeasurePacketLossAsync(string? gatewayIpAddress, int pingCount, CancellationToken cancellationToken)
     {
         var timestamp = DateTimeOffset.UtcNow;
         // Requested counts are forced into 1 to 10, e.g. 0 becomes 1 and 50 becomes 10.
