@@ -89,7 +89,7 @@ public sealed class WorkstationCollector : CollectorBase
                 SizeBytes = row.UInt64("Size"),
                 FreeSpaceBytes = row.UInt64("FreeSpace"),
             }),
-            EventLogSummaries = new[] { SummarizeEventLog("System", warnings), SummarizeEventLog("Application", warnings) },
+            EventLogSummaries = new[] { new EventLogSummaryReader().SummarizeOrWarn("System", warnings), new EventLogSummaryReader().SummarizeOrWarn("Application", warnings) },
             RemoteAccessAgents = InCategory(software.Entries, "RemoteAccess"),
             RmmAgents = InCategory(software.Entries, "Rmm"),
             BackupAgents = InCategory(software.Entries, "Backup"),
@@ -114,17 +114,6 @@ public sealed class WorkstationCollector : CollectorBase
             Model = facts.Model,
             PrimaryMacAddress = facts.NetworkAdapters.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a.MacAddress))?.MacAddress,
         };
-    }
-
-    private static EventLogSummary SummarizeEventLog(string logName, List<CollectorWarning> warnings)
-    {
-        var summary = new EventLogSummaryReader().Summarize(logName);
-        if (!summary.Available)
-        {
-            warnings.Add(new CollectorWarning { Code = "event_log_unavailable", Message = $"{logName} event log: {summary.UnavailableReason}" });
-        }
-
-        return summary;
     }
 
     private static IReadOnlyList<SoftwareEntry> InCategory(IReadOnlyList<SoftwareEntry> entries, string category) =>
