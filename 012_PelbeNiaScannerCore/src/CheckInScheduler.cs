@@ -14,11 +14,13 @@ public sealed class CheckInScheduler
 {
     private readonly IScannerApiClient _apiClient;
     private readonly ISanitizedLogger _logger;
+    private readonly TimeProvider _timeProvider;
 
-    public CheckInScheduler(IScannerApiClient apiClient, ISanitizedLogger logger)
+    public CheckInScheduler(IScannerApiClient apiClient, ISanitizedLogger logger, TimeProvider? timeProvider = null)
     {
         _apiClient = apiClient;
         _logger = logger;
+        _timeProvider = timeProvider ?? TimeProvider.System;
     }
 
     /// <param name="buildRequest">
@@ -44,7 +46,7 @@ public sealed class CheckInScheduler
             {
                 // The delay comes before the first call, so the first check-in happens one
                 // interval after start, not immediately.
-                await Task.Delay(interval, cancellationToken);
+                await Task.Delay(interval, _timeProvider, cancellationToken);
 
                 CheckInResponse response;
                 try

@@ -151,6 +151,9 @@ public sealed class ScanOrchestrator
 
             foreach (ICollector collector in collectors)
             {
+                // A collector turns its own cancellation into a failed result, so the request is
+                // checked here too; otherwise a cancelled scan would end as an ordinary result.
+                cancellationToken.ThrowIfCancellationRequested();
                 onProgress?.Invoke(profile.ToString(), collector.Metadata.CollectorName, 0);
                 _logger.Info(nameof(ScanOrchestrator), "COLLECTOR_START", $"Starting {collector.Metadata.CollectorName}.", request.Session.ScanSessionId);
 
