@@ -54,7 +54,10 @@ public static class CompositionRoot
         // A new HttpClient is made on each Build call and shared by every client this factory
         // creates.
         IScannerApiClientFactory apiClientFactory = new HttpScannerApiClientFactory(new System.Net.Http.HttpClient());
-        var apiClient = apiClientFactory.Create("https://scanner-backend.example/functions");
+        // PELBENIA_SCANNER_API_BASE_URL points the program at another backend, such as the
+        // stand-in under stubs/ScannerApiServer.
+        var apiBaseUrl = Environment.GetEnvironmentVariable("PELBENIA_SCANNER_API_BASE_URL");
+        var apiClient = apiClientFactory.Create(string.IsNullOrWhiteSpace(apiBaseUrl) ? "https://scanner-backend.example/functions" : apiBaseUrl);
         // apiClient's static type is IScannerApiClient, so that is the key this registers under.
         // The GetRequiredService calls below depend on it.
         services.AddSingleton(apiClient);

@@ -116,14 +116,14 @@ public sealed class MainViewModel : ViewModelBase
         var session = authorized.Grant;
         var authorizedScanProfiles = authorized.AuthorizedScanProfiles;
 
-        _logger.Info("MainViewModel", "CONSENT_ACCEPTED", $"consent_version={session.ConsentVersion} at {DateTimeOffset.UtcNow:O}.", scanSessionId: session.ScanSessionId);
+        _logger.Info("MainViewModel", "CONSENT_ACCEPTED", $"consent_version={session.ConsentVersion} at {DateTimeOffset.UtcNow:O}.", correlationId: session.ScanSessionId);
 
         // True only when every authorized profile is a Wi-Fi profile; an empty list is never
         // treated as Wi-Fi-only.
         var isWifiOnlySession = IsTechnicianWifiOnlySession(authorizedScanProfiles);
         if (isWifiOnlySession)
         {
-            _logger.Info("MainViewModel", "WIFI_ONLY_SESSION_DETECTED", "This location-scope session's authorized_scan_profiles are exclusively Wi-Fi profiles (no network_discovery/external_ip_detection) — running the focused Wi-Fi-only path.", scanSessionId: session.ScanSessionId);
+            _logger.Info("MainViewModel", "WIFI_ONLY_SESSION_DETECTED", "This location-scope session's authorized_scan_profiles are exclusively Wi-Fi profiles (no network_discovery/external_ip_detection) — running the focused Wi-Fi-only path.", correlationId: session.ScanSessionId);
         }
 
         var sessionDirectory = SessionPaths.GetSessionDirectory(session.ScanSessionId, _runningElevated);
@@ -164,7 +164,7 @@ public sealed class MainViewModel : ViewModelBase
                 Timestamp = DateTimeOffset.UtcNow
             },
             onResponse: _ => { },
-            ct: _scanCts.Token);
+            cancellationToken: _scanCts.Token);
 
         ScanRunResult runResult;
         try
@@ -227,7 +227,7 @@ public sealed class MainViewModel : ViewModelBase
                     runResult.ScanTypesCompleted,
                     runResult.ScanTypesFailed,
                     runResult.Warnings.Count, runResult.Errors.Count,
-                    onNextDevice: ShowDeviceAuthorization);
+                    onDone: ShowDeviceAuthorization);
             }
             else
             {
@@ -331,11 +331,11 @@ public sealed class MainViewModel : ViewModelBase
                     $"hostname_source={machineFacts?.HostnameSource ?? "none"}; " +
                     $"logged_in_user_source={machineFacts?.LoggedInUserSource ?? "none"}; " +
                     $"scanner_process_user_source={machineFacts?.ScannerProcessUserSource ?? "none"}.",
-                    scanSessionId: session.ScanSessionId);
+                    correlationId: session.ScanSessionId);
             }
             else
             {
-                _logger.Warn("MainViewModel", "DEVICE_IDENTITY_UNAVAILABLE", "scan_scope=device but no device-scope collector completed; omitting device_identity.", scanSessionId: session.ScanSessionId);
+                _logger.Warn("MainViewModel", "DEVICE_IDENTITY_UNAVAILABLE", "scan_scope=device but no device-scope collector completed; omitting device_identity.", correlationId: session.ScanSessionId);
             }
         }
 
