@@ -291,7 +291,7 @@ public sealed class MockScannerApiClient : IScannerApiClient
     ///   <c>assessment_data failed v1 schema validation</c>, with the individual problems joined
     ///   into the message.</description></item>
     ///   <item><description>The happy path returns <c>receipt_id</c>+<c>already_processed=false</c>+
-    ///   <c>session_status=ready_to_generate</c> and records whether a content hash was sent as
+    ///   <c>session_status=assessment_uploaded</c> and records whether a content hash was sent as
     ///   <c>hash_verified</c>.</description></item>
     /// </list>
     /// </remarks>

@@ -71,7 +71,7 @@ public abstract class CollectorBase : ICollector
 
     private static CollectorStatus DetermineStatus(CollectorOutcome outcome)
     {
-        // Errors outrank warnings: any error yields FailedPartial even when warnings also exist
+        // Errors outrank warnings: any error yields Failed even when warnings also exist
         // and data was returned.
         if (outcome.Errors.Count > 0)
         {
