@@ -51,14 +51,19 @@ public sealed class CheckInScheduler
                 CheckInResponse response;
                 try
                 {
-                    // Only ScannerApiException is caught here; any other exception from the client
-                    // or from buildRequest leaves RunAsync.
+                    // A refusal or an unreachable backend is caught here; any other exception from
+                    // the client or from buildRequest leaves RunAsync.
                     response = await _apiClient.CheckInAsync(buildRequest(), cancellationToken);
                 }
                 catch (ScannerApiException ex)
                 {
                     // Do not retry immediately or back off — the next Delay round is the natural retry.
                     _logger.Warn(nameof(CheckInScheduler), ex.ErrorCode, "Check-in failed; will retry on the next interval.", scanSessionId);
+                    continue;
+                }
+                catch (HttpRequestException)
+                {
+                    _logger.Warn(nameof(CheckInScheduler), "CHECK_IN_UNREACHABLE", "Check-in could not reach the backend; will retry on the next interval.", scanSessionId);
                     continue;
                 }
 

@@ -1,3 +1,4 @@
+using PelbeNia.Scanner.Api.Http;
 using PelbeNia.Scanner.Api.Mock;
 using PelbeNia.Scanner.Authentication;
 using PelbeNia.Scanner.Collectors.ExternalIp;
@@ -92,5 +93,21 @@ public sealed class ScanJobTests
         Assert.Equal(3, calls);
         Assert.Contains(logger.Lines, l => l.StartsWith("Warning CheckInScheduler"));
         Assert.Contains(logger.Lines, l => l.Contains("CHECK_IN_STOP_REQUESTED"));
+    }
+
+    [Fact]
+    public async Task A_check_in_that_cannot_reach_the_backend_is_retried_on_the_next_round()
+    {
+        var calls = 0;
+        var http = new HttpClient(new FuncHandler(_ => ++calls == 1
+            ? throw new HttpRequestException("Connection refused")
+            : FuncHandler.Text("{\"success\":true,\"session_status\":\"assessment_uploaded\"}")));
+        var logger = new ListLogger();
+
+        await new CheckInScheduler(new HttpScannerApiClient("https://backend.invalid/functions", http), logger, new InstantDelays()).RunAsync(
+            "session-1", intervalSeconds: 30, () => new CheckInRequest(), _ => { }, CancellationToken.None);
+
+        Assert.Equal(2, calls);
+        Assert.Contains(logger.Lines, l => l.Contains("CHECK_IN_UNREACHABLE"));
     }
 }
