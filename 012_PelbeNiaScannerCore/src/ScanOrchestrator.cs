@@ -167,7 +167,9 @@ public sealed class ScanOrchestrator
                 // task — this abandons the collector's task and moves on, leaving its underlying work
                 // (if truly non-cancellable) to run to completion in the background.
                 TimeSpan timeout = TimeSpan.FromSeconds(Math.Max(collector.Metadata.ExpectedDuration.TotalSeconds * 4, 60));
-                Task<CollectorResult> collectorTask = collector.RunAsync(scanContext);
+                // Started on the thread pool: a collector that works synchronously would otherwise
+                // hold the caller's (UI) thread and finish before the race below could begin.
+                Task<CollectorResult> collectorTask = Task.Run(() => collector.RunAsync(scanContext));
                 // The delay shares the caller's token, so cancellation also finishes this task and
                 // wins the race.
                 Task timeoutTask = Task.Delay(timeout, cancellationToken);

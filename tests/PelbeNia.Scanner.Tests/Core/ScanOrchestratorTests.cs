@@ -111,6 +111,21 @@ public sealed class ScanOrchestratorTests
     }
 
     [Fact]
+    public async Task A_collector_that_works_synchronously_leaves_the_callers_thread_free()
+    {
+        using var release = new ManualResetEventSlim();
+        var completed = Returning(CollectorStatus.Completed, new object());
+        var blocking = new StubCollector(context => { release.Wait(TimeSpan.FromSeconds(10)); return completed.RunAsync(context); });
+        var collectors = new Dictionary<ScanProfile, IReadOnlyList<ICollector>> { [ScanProfile.WorkstationStandard] = [blocking] };
+
+        var run = RunAsync(collectors, ScanScope.Device, [ScanProfile.WorkstationStandard], [ScanProfile.WorkstationStandard]);
+
+        Assert.False(run.IsCompleted);
+        release.Set();
+        Assert.Equal(new[] { "workstation" }, (await run).ScanTypesCompleted);
+    }
+
+    [Fact]
     public async Task Cancellation_propagates_out_of_the_run()
     {
         using var cts = new CancellationTokenSource();
