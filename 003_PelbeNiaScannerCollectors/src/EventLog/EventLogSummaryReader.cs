@@ -1,4 +1,5 @@
 using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
 
 namespace PelbeNia.Scanner.Collectors.EventLog;
 
@@ -43,7 +44,7 @@ public sealed class EventLogSummaryReader
 
             // XPath date filter pushes the window down to the event log provider so we stop reading out
             // of range records immediately and avoid loading an unbounded lookback on busy machines.
-            var sinceIso = since.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var sinceIso = since.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             // The level test is also part of the filter, so the reader only returns errors and
             // warnings; the else-branch below never sees other levels.
             var query = $"*[System[(Level={ErrorLevel} or Level={WarningLevel}) and TimeCreated[@SystemTime >= '{sinceIso}']]]";
