@@ -11,9 +11,8 @@ internal static class SoftwareCategoryClassifier
     public const string Unknown = "Unknown";
 
     /// <summary>
-    /// Order matters because the first matching keyword wins: "Datto RMM" contains "Datto", so it
-    /// is tagged Backup before the Rmm list is reached; likewise "ConnectWise Control" stays
-    /// RemoteAccess.
+    /// Order matters because the first matching keyword wins: "Datto RMM" contains "Datto", so Rmm
+    /// is evaluated before Backup; "ConnectWise Control" stays RemoteAccess.
     /// </summary>
     private static readonly (string Category, string[] Keywords)[] Categories =
     {
@@ -22,7 +21,6 @@ internal static class SoftwareCategoryClassifier
             "Windows Defender", "SentinelOne", "CrowdStrike", "Sophos", "Bitdefender",
             "Webroot", "Huntress", "Malwarebytes", "ESET", "McAfee", "Norton", "Trend Micro"
         }),
-        ("Backup", new[] { "Veeam", "Datto", "Acronis", "Carbonite", "Backblaze" }),
         ("RemoteAccess", new[]
         {
             "TeamViewer", "AnyDesk", "ConnectWise Control", "ScreenConnect",
@@ -33,6 +31,7 @@ internal static class SoftwareCategoryClassifier
             "ConnectWise Automate", "NinjaOne", "NinjaRMM", "Datto RMM",
             "Kaseya VSA", "Atera", "Syncro", "N-able", "N-central"
         }),
+        ("Backup", new[] { "Veeam", "Datto", "Acronis", "Carbonite", "Backblaze" }),
         ("Accounting", new[] { "QuickBooks", "Sage", "Xero" }),
         ("Browser", new[] { "Google Chrome", "Mozilla Firefox", "Microsoft Edge", "Opera", "Brave" }),
         ("Database", new[] { "SQL Server", "MySQL", "PostgreSQL", "MongoDB", "Oracle Database" }),

@@ -21,12 +21,13 @@ public sealed class SoftwareInventoryNormalizerTests
             {
                 new UninstallKeyRow { SubKeyName = "veeam32", DisplayName = "Veeam Agent", Publisher = "Veeam", DisplayVersion = "6.1", InstallDate = "not a date" },
                 new UninstallKeyRow { SubKeyName = "tv", DisplayName = "TeamViewer", InstallDate = "2023-05-06" },
+                new UninstallKeyRow { SubKeyName = "rmm", DisplayName = "Datto RMM", Publisher = "Datto" },
             },
         }, "registry:HKCU");
 
         var result = new SoftwareInventoryNormalizer(source).Collect();
 
-        Assert.Equal(2, result.Entries.Count);
+        Assert.Equal(3, result.Entries.Count);
         var veeam = result.Entries.Single(e => e.Name == "Veeam Agent");
         Assert.Equal("x64", veeam.Architecture);
         Assert.Equal("registry:HKLM64,registry:HKLM32", veeam.InventorySource);
@@ -37,6 +38,7 @@ public sealed class SoftwareInventoryNormalizerTests
         Assert.Equal("RemoteAccess", teamViewer.Category);
         Assert.Equal(new DateTime(2023, 5, 6), teamViewer.InstallDate);
         Assert.Null(teamViewer.ProductCode);
+        Assert.Equal("Rmm", result.Entries.Single(e => e.Name == "Datto RMM").Category);
         Assert.Equal("software_inventory_hive_error", Assert.Single(result.Warnings).Code);
     }
 }
