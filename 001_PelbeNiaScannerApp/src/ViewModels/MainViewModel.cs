@@ -188,10 +188,10 @@ public sealed class MainViewModel : ViewModelBase
         catch (OperationCanceledException)
         {
             // On cancellation the token and session directory are removed and nothing is uploaded;
-            // the error screen offers no retry and leads back to authorization.
+            // the error screen's one button leads back to a new authorization.
             new ProtectedTokenStore().Delete(sessionDirectory);
             SessionPaths.DeleteSessionDirectory(session.ScanSessionId, _runningElevated);
-            ShowError("scan_cancelled", "The scan was cancelled.", retryAvailable: false, onRetry: ShowDeviceAuthorization);
+            ShowError("scan_cancelled", "The scan was cancelled.", retryAvailable: true, onRetry: ShowDeviceAuthorization);
             return;
         }
         finally
