@@ -5,32 +5,22 @@ namespace PelbeNia.Scanner.Collectors.Cim;
 
 /// <summary>
 /// Reads typed values out of <see cref="CimQueryResult"/> rows (numbers arrive boxed as their CIM
-/// types, dates as DMTF strings) and runs a query so that any failure, a thrown one included,
-/// becomes a warning instead of ending the collector.
+/// types, dates as DMTF strings) and runs a query so that a failed result becomes a warning instead
+/// of ending the collector.
 /// </summary>
 public static class CimValues
 {
-    /// <summary>The rows of <paramref name="wql"/>, or null with a warning when the query failed or threw.</summary>
+    /// <summary>The rows of <paramref name="wql"/>, or null with a warning when the query failed.</summary>
     public static IReadOnlyList<IReadOnlyDictionary<string, object>>? TryQuery(
         this ICimQuery cim, string wql, string ns, string warningCode, List<CollectorWarning> warnings)
     {
-        string reason;
-        try
+        var result = cim.Query(wql, ns);
+        if (result.Succeeded)
         {
-            var result = cim.Query(wql, ns);
-            if (result.Succeeded)
-            {
-                return result.Rows;
-            }
-            reason = result.ErrorMessage ?? "query failed";
-        }
-        catch (Exception ex)
-        {
-            // System.Management throws PlatformNotSupportedException off Windows.
-            reason = $"{ex.GetType().Name}: {ex.Message}";
+            return result.Rows;
         }
 
-        warnings.Add(new CollectorWarning { Code = warningCode, Message = $"{wql} ({ns}) failed: {reason}" });
+        warnings.Add(new CollectorWarning { Code = warningCode, Message = $"{wql} ({ns}) failed: {result.ErrorMessage ?? "query failed"}" });
         return null;
     }
 

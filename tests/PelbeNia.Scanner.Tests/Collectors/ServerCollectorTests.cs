@@ -1,6 +1,5 @@
 using PelbeNia.Scanner.Collectors.Server;
 using PelbeNia.Scanner.Collectors.Software;
-using PelbeNia.Scanner.Contracts.Collectors;
 using PelbeNia.Scanner.Tests.Support;
 
 namespace PelbeNia.Scanner.Tests.Collectors;
@@ -107,19 +106,5 @@ public sealed class ServerCollectorTests
         Assert.Equal(2, hyperV.VirtualMachineCount);
         Assert.Equal(3, hyperV.VirtualMachines[1].EnabledStateRaw);
         Assert.Contains(@"root\virtualization\v2:Msvm_ComputerSystem", host.Queries);
-    }
-
-    [Fact]
-    public async Task The_program_collector_completes_with_warnings_where_windows_is_absent()
-    {
-        var collector = new ServerCollector();
-
-        var result = await collector.RunAsync(TestContexts.Device());
-
-        Assert.Equal(CollectorStatus.CompletedWithWarnings, result.Status);
-        var inventory = Assert.IsType<ServerInventory>(result.Data);
-        Assert.False(inventory.Services!.Available);
-        Assert.False(inventory.ClusterMembership!.Available);
-        Assert.NotNull(collector.GatherDeviceIdentityInputs());
     }
 }

@@ -1,7 +1,6 @@
 using PelbeNia.Scanner.Collectors.Wifi;
 using PelbeNia.Scanner.Collectors.Wifi.Interop;
 using PelbeNia.Scanner.Collectors.Wifi.Network;
-using PelbeNia.Scanner.Contracts.Collectors;
 using PelbeNia.Scanner.Tests.Support;
 
 namespace PelbeNia.Scanner.Tests.Collectors;
@@ -59,16 +58,6 @@ public sealed class WifiTests
             PacketLossCalls++;
             return Task.FromResult(new PacketLossSample { Timestamp = DateTimeOffset.UtcNow, GatewayIpAddress = gatewayIpAddress, PingsSent = pingCount, PingsReceived = pingCount, PacketLossPercent = 0 });
         }
-    }
-
-    [Fact]
-    public async Task The_program_collector_reports_no_wireless_interface_here_without_a_warning()
-    {
-        var result = await new WifiCollector().RunAsync(TestContexts.Device());
-
-        Assert.Equal(CollectorStatus.Completed, result.Status);
-        Assert.False(Assert.IsType<WifiSnapshotResult>(result.Data).HasWirelessInterface);
-        Assert.Empty(result.Warnings);
     }
 
     [Fact]

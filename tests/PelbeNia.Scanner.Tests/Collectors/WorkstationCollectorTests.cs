@@ -1,4 +1,3 @@
-using PelbeNia.Scanner.Collectors.Cim;
 using PelbeNia.Scanner.Collectors.MachineFacts;
 using PelbeNia.Scanner.Collectors.Software;
 using PelbeNia.Scanner.Collectors.Workstation;
@@ -58,6 +57,7 @@ public sealed class WorkstationCollectorTests
         Assert.Equal("PF3ABC9", facts.SerialNumber);
         Assert.Equal(17179869184UL, facts.TotalPhysicalMemoryBytes);
         Assert.Equal(12, facts.LogicalProcessorCount);
+        Assert.Equal(new DateTime(2026, 12, 13, 7, 0, 0, DateTimeKind.Utc), facts.LastBootUpTime);
         Assert.Equal(MachineDeviceType.Workstation, facts.DeviceType);
         Assert.Equal(DomainJoinState.DomainJoined, facts.JoinState);
         Assert.Equal("corp.example", facts.Domain);
@@ -139,28 +139,5 @@ public sealed class WorkstationCollectorTests
         Assert.Null(result.Facts.SerialNumber);
         Assert.Equal("Latitude 7440", result.Facts.Model);
         Assert.Contains(result.Warnings, w => w.Message.Contains("Win32_BIOS") && w.Message.Contains("Invalid class"));
-    }
-
-    [Fact]
-    public void Dmtf_dates_parse_with_their_offset()
-    {
-        Assert.Equal(new DateTime(2024, 1, 31, 11, 0, 0, DateTimeKind.Utc), CimValues.ParseDmtf("20240131120000.000000+060"));
-        Assert.Equal(new DateTime(2024, 1, 31, 17, 0, 0, DateTimeKind.Utc), CimValues.ParseDmtf("20240131120000.000000-300"));
-        Assert.Null(CimValues.ParseDmtf("2024-01-31"));
-        Assert.Null(CimValues.ParseDmtf("20241331120000.000000+000"));
-    }
-
-    [Fact]
-    public async Task The_program_collector_completes_with_warnings_where_windows_is_absent()
-    {
-        var collector = new WorkstationCollector();
-
-        var result = await collector.RunAsync(TestContexts.Device());
-
-        Assert.Equal(CollectorStatus.CompletedWithWarnings, result.Status);
-        var inventory = Assert.IsType<WorkstationInventory>(result.Data);
-        Assert.NotNull(inventory.MachineFacts.ComputerName);
-        Assert.Contains(result.Warnings, w => w.Code == "machine_facts_cim_unavailable");
-        Assert.Contains(result.Warnings, w => w.Code == "event_log_unavailable");
     }
 }

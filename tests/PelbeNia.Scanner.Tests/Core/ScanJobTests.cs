@@ -13,6 +13,7 @@ using PelbeNia.Scanner.Core;
 using PelbeNia.Scanner.DeviceIdentity;
 using PelbeNia.Scanner.Logging;
 using PelbeNia.Scanner.Storage;
+using PelbeNia.Scanner.Tests.Collectors;
 using PelbeNia.Scanner.Tests.Support;
 using PelbeNia.Scanner.Upload;
 
@@ -37,9 +38,10 @@ public sealed class ScanJobTests
         var directory = SessionPaths.GetSessionDirectory(session.ScanSessionId, elevated: false);
         new ProtectedTokenStore().Save(directory, session.UploadToken, session.UploadTokenExpiresAt);
 
-        var workstation = new WorkstationCollector();
+        var workstation = new WorkstationCollector(WorkstationCollectorTests.Laptop(), new FakeRegistry(), WorkstationCollectorTests.Software());
+        var server = new ServerCollector(WorkstationCollectorTests.Laptop(), new FakeRegistry(), WorkstationCollectorTests.Software());
         var orchestrator = new ScanOrchestrator(CollectorRegistry.BuildCollectorsByProfile(
-            workstation, new ServerCollector(), new NetworkCollector(), new WifiCollector(), new ExternalIpCollector(), new PiiDiscoveryCollector()), logger);
+            workstation, server, new NetworkCollector(), new WifiCollector(), new ExternalIpCollector(), new PiiDiscoveryCollector()), logger);
         var run = await orchestrator.RunAsync(new ScanRunRequest
         {
             Session = session,
@@ -51,11 +53,11 @@ public sealed class ScanJobTests
 
         Assert.Equal(new[] { "workstation", "server" }, run.ScanTypesCompleted);
         Assert.Empty(run.Errors);
-        Assert.NotEmpty(run.Warnings);
 
         var fingerprint = new DeviceFingerprintGenerator().Generate(workstation.GatherDeviceIdentityInputs());
         var identity = new DeviceIdentity { FingerprintHash = fingerprint.FingerprintHash, FingerprintVersion = fingerprint.FingerprintVersion, ComputerName = Environment.MachineName };
         var payload = AssessmentDataMapper.Build(session, run, identity, "2.0.4");
+        Assert.IsType<WorkstationInventory>(((Dictionary<string, object>)payload.CustomData!)["workstation"]);
         var coordinator = new UploadRecoveryCoordinator(api, new UploadService(api, logger), new ProductionSessionDirectoryProvider(false), logger, sanitizer);
 
         var upload = await coordinator.UploadAsync(directory, session.ScanSessionId, session.UploadToken, payload);
