@@ -16,11 +16,6 @@ public sealed class SecurityPostureCollector
   private readonly ICimQuery _cim;
   private readonly IRegistryReader _registry;
 
-  public SecurityPostureCollector()
-    : this(new CimQuery(), new RegistryReader())
-  {
-  }
-
   public SecurityPostureCollector(ICimQuery cim, IRegistryReader registry)
   {
     _cim = cim ?? throw new ArgumentNullException(nameof(cim));

@@ -20,11 +20,6 @@ public sealed class MachineFactsCollector
     private readonly ICimQuery _cim;
     private readonly IRegistryReader _registry;
 
-    public MachineFactsCollector()
-        : this(new CimQuery(), new RegistryReader())
-    {
-    }
-
     public MachineFactsCollector(ICimQuery cim, IRegistryReader registry)
     {
         _cim = cim ?? throw new ArgumentNullException(nameof(cim));
