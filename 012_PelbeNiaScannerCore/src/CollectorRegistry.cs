@@ -39,12 +39,12 @@ public static class CollectorRegistry
         // collector twice in one session.
         return new Dictionary<ScanProfile, IReadOnlyList<ICollector>>
         {
-            [ScanProfile.WorkstationStandard] = new ICollector[] { workstationCollector },
-            [ScanProfile.ServerStandard] = new ICollector[] { serverCollector },
-            [ScanProfile.NetworkDiscovery] = new ICollector[] { networkCollector },
-            [ScanProfile.WifiSnapshot] = new ICollector[] { wifiCollector },
-            [ScanProfile.WifiWalkthrough] = new ICollector[] { wifiCollector },
-            [ScanProfile.ExternalIpDetection] = new ICollector[] { externalIpCollector },
+            [ScanProfile.WorkstationStandard]  = new ICollector[] { workstationCollector },
+            [ScanProfile.ServerStandard]       = new ICollector[] { serverCollector },
+            [ScanProfile.NetworkDiscovery]     = new ICollector[] { networkCollector },
+            [ScanProfile.WifiSnapshot]         = new ICollector[] { wifiCollector },
+            [ScanProfile.WifiWalkthrough]      = new ICollector[] { wifiCollector },
+            [ScanProfile.ExternalIpDetection]  = new ICollector[] { externalIpCollector },
             [ScanProfile.PiiFilenameDiscovery] = new ICollector[] { piiDiscoveryCollector },
         };
     }
