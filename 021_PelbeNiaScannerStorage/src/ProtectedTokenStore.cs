@@ -23,8 +23,8 @@ public sealed class ProtectedTokenStore
             return;
         }
 
-        // DPAPI exists only on Windows. Elsewhere the stand-in for it is a file that only its
-        // owner may read or write.
+        // Stand-in for DPAPI, which exists only on Windows: the token is stored unencrypted in a
+        // file that only its owner may read or write. This is not protection on DPAPI's level.
         using var stream = new FileStream(path, new FileStreamOptions
         {
             Mode = FileMode.Create,

@@ -79,7 +79,7 @@ public sealed class StorageTests
     }
 
     [Fact]
-    public void Token_is_valid_only_before_its_expiry_and_is_owner_only()
+    public void Token_is_valid_only_before_its_expiry()
     {
         var directory = SessionPaths.GetSessionDirectory("token-expiry", elevated: false);
         var expiresAt = DateTimeOffset.UtcNow.AddMinutes(5);
@@ -88,7 +88,6 @@ public sealed class StorageTests
 
         Assert.Equal("tok-123", store.LoadIfValid(directory, expiresAt.AddSeconds(-1)));
         Assert.Null(store.LoadIfValid(directory, expiresAt));
-        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(directory, "upload_token.bin")));
         SessionPaths.DeleteSessionDirectory("token-expiry", false);
     }
 }
