@@ -1,7 +1,6 @@
-// Stand-in for the scanner backend, which cannot be had here. It serves the five functions the
-// scanner calls over HTTP on 127.0.0.1 by handing each request to one in-memory
-// MockScannerApiClient and writing its answer back; a refusal becomes HTTP 400 with
-// {"error": code, "message": text}.
+// Stand-in for the scanner backend. It serves the five functions the scanner calls over HTTP on
+// 127.0.0.1 by handing each request to one in-memory MockScannerApiClient and writing its answer
+// back; a refusal or an invalid request becomes HTTP 400 with {"error": code, "message": text}.
 using System.Net;
 using System.Text.Json;
 using PelbeNia.Scanner.Api.Mock;
@@ -49,7 +48,12 @@ public sealed class ScannerApiServer : IDisposable
                 return;
             }
 
-            _ = Task.Run(() => HandleAsync(context));
+            // The response is closed whatever happens, so every request gets an answer.
+            _ = Task.Run(async () =>
+            {
+                try { await HandleAsync(context); }
+                finally { context.Response.Close(); }
+            });
         }
     }
 
@@ -79,15 +83,15 @@ public sealed class ScannerApiServer : IDisposable
         {
             (status, answer) = (400, new ErrorBody(ex.ErrorCode, ex.Message));
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or ArgumentException)
         {
+            // Malformed JSON, or an explicit null where a required field belongs.
             (status, answer) = (400, new ErrorBody("invalid_request", ex.Message));
         }
 
         context.Response.StatusCode = status;
         context.Response.ContentType = "application/json";
         await JsonSerializer.SerializeAsync(context.Response.OutputStream, answer, answer.GetType(), ScannerJsonOptions.Default);
-        context.Response.Close();
     }
 
     private Task<CreateDeviceSessionResponse> CreateAsync(CreateDeviceSessionRequest request, CancellationToken ct)
