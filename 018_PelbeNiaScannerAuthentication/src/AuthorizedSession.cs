@@ -35,6 +35,7 @@ public sealed class AuthorizedSession
     public required IReadOnlyList<ScanProfile> AuthorizedScanProfiles { get; init; }
 }
 
+/// <summary>How waiting for the technician's approval ended.</summary>
 public enum DeviceSessionOutcomeKind
 {
     Authorized,

@@ -17,6 +17,7 @@ public interface IDeviceSessionAuthorizationService
         CancellationToken cancellationToken);
 }
 
+/// <summary>Polls the backend until the device session is approved or ends, and hands on the grant with the profiles this build knows.</summary>
 public sealed class DeviceSessionAuthorizationService : IDeviceSessionAuthorizationService
 {
     private readonly IScannerApiClient _apiClient;

@@ -2,6 +2,7 @@ using PelbeNia.Scanner.Contracts.Collectors;
 
 namespace PelbeNia.Scanner.Collectors.EventLog;
 
+/// <summary>Event-log reading for collectors that record an unavailable log as a warning.</summary>
 public static class EventLogWarnings
 {
     /// <summary>Summarizes one log; an unavailable log also becomes a warning.</summary>

@@ -19,6 +19,7 @@ public interface IWlanClient : IDisposable
     int NativeNotificationCount { get; }
 }
 
+/// <summary>The value of one WLAN query, or the message of its failure.</summary>
 public sealed class WlanQueryResult<T>
 {
     public required bool Succeeded { get; init; }
