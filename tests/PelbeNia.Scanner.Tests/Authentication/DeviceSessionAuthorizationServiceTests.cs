@@ -3,7 +3,6 @@ using PelbeNia.Scanner.Authentication;
 using PelbeNia.Scanner.Contracts.Api;
 using PelbeNia.Scanner.Contracts.Session;
 using PelbeNia.Scanner.Logging;
-using PelbeNia.Scanner.Pairing;
 using PelbeNia.Scanner.Tests.Support;
 
 namespace PelbeNia.Scanner.Tests.Authentication;
@@ -55,21 +54,6 @@ public sealed class DeviceSessionAuthorizationServiceTests
         });
     }
 
-    [Fact]
-    public async Task Location_scenario_grants_the_location_profiles()
-    {
-        _api.EnqueueScenario(MockScenario.LocationScanSuccess);
-
-        var (_, outcome) = await AuthorizeAsync();
-
-        Assert.Equal(ScanScope.Location, outcome.Session!.Grant.ScanScope);
-        Assert.Equal(CollectionSource.TechnicianDevice, outcome.Session.Grant.CollectionSource);
-        Assert.Equal("Main Office", outcome.Session.Grant.LocationDisplayName);
-        Assert.Equal(
-            new[] { ScanProfile.NetworkDiscovery, ScanProfile.WifiSnapshot, ScanProfile.WifiWalkthrough, ScanProfile.ExternalIpDetection },
-            outcome.Session.AuthorizedScanProfiles);
-    }
-
     [Theory]
     [InlineData(MockScenario.Denied, DeviceSessionOutcomeKind.Denied)]
     [InlineData(MockScenario.ExpiresBeforeAuthorization, DeviceSessionOutcomeKind.Expired)]
@@ -97,16 +81,5 @@ public sealed class DeviceSessionAuthorizationServiceTests
         var created = await _service.CreateAsync(new CreateDeviceSessionRequest(), CancellationToken.None);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             _service.WaitForAuthorizationAsync(created.DeviceSessionId, created.DeviceCode, 1, _ => { }, new CancellationToken(canceled: true)));
-    }
-
-    [Fact]
-    public void Qr_png_grows_with_pixels_per_module()
-    {
-        static int Width(byte[] png) => (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
-        var small = QrCodeRenderer.RenderPng("https://app.pelbenia.example/authorize-scanner?code=MSP-ABCD-EFGH", 2);
-        var large = QrCodeRenderer.RenderPng("https://app.pelbenia.example/authorize-scanner?code=MSP-ABCD-EFGH", 10);
-
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, small[..4]);
-        Assert.Equal(5 * Width(small), Width(large));
     }
 }

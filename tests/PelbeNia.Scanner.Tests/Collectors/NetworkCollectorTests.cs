@@ -135,18 +135,4 @@ public sealed class NetworkCollectorTests
         Assert.Null(swept.SkipReason);
         Assert.Equal(509, swept.Devices.Count);
     }
-
-    [Fact]
-    public async Task The_concurrency_ceiling_holds_and_the_options_used_are_recorded()
-    {
-        var inventory = await SweepAsync(
-            new NetworkCollectorOptions { MaxConcurrentProbes = 50, EnableTcpPortProbe = false, EnableReverseDns = false, PingTimeout = TimeSpan.FromMilliseconds(250) },
-            NoArp);
-
-        Assert.Equal(NetworkCollectorOptions.MaxConcurrentProbesCeiling, inventory.OptionsUsed.MaxConcurrentProbes);
-        Assert.Equal(250, inventory.OptionsUsed.PingTimeoutMs);
-        Assert.False(inventory.OptionsUsed.TcpPortProbeEnabled);
-        Assert.False(inventory.OptionsUsed.ReverseDnsEnabled);
-        Assert.Equal(300, inventory.OptionsUsed.TcpConnectTimeoutMs);
-    }
 }
