@@ -6,7 +6,8 @@ namespace PelbeNia.Scanner.Storage;
 
 /// <summary>
 /// Keeps a session's upload token and its expiry in one file of the session folder, protected with
-/// DPAPI for the current user, so a later start can confirm or resend an interrupted upload.
+/// DPAPI for the current user, so a later start can confirm or resend an interrupted upload. Off
+/// Windows a stand-in keeps it unencrypted in an owner-only file instead.
 /// </summary>
 public sealed class ProtectedTokenStore
 {
