@@ -12,11 +12,12 @@ namespace PelbeNia.Scanner.Logging;
 public sealed class LogSanitizer
 {
     /// <summary>
-    /// Redacts only the value after "Authorization:", keeping the header name via $1; "Bearer abc"
-    /// is replaced whole, otherwise just the first non-space run.
+    /// Redacts only the value after "Authorization:", keeping the header name via $1; a scheme and
+    /// its credential ("Bearer abc", "Basic dXNl") are replaced whole, otherwise just the first
+    /// non-space run.
     /// </summary>
     private static readonly Regex AuthorizationHeaderPattern =
-        new(@"(?i)(authorization\s*:\s*)(bearer\s+\S+|\S+)", RegexOptions.Compiled);
+        new(@"(?i)(authorization\s*:\s*)([\w-]+\s+\S+|\S+)", RegexOptions.Compiled);
 
     /// <summary>
     /// Any run of 32 or more letters, digits, '_', '-' or '.' is redacted, so long ids and file

@@ -14,12 +14,13 @@ public sealed class FileSanitizedLoggerTests
         {
             using (var logger = new FileSanitizedLogger(path, sanitizer))
             {
-                logger.Warn("Test", "EVENT", "code dc-42-short; Authorization: Bearer abc.def; token " + new string('x', 40), "session-1");
+                logger.Warn("Test", "EVENT", "code dc-42-short; Authorization: Bearer abc.def; Authorization: Basic dXNlcjpwYXNz; token " + new string('x', 40), "session-1");
             }
 
             var line = Assert.Single(File.ReadAllLines(path));
             Assert.DoesNotContain("dc-42-short", line);
             Assert.DoesNotContain("abc.def", line);
+            Assert.DoesNotContain("dXNlcjpwYXNz", line);
             Assert.DoesNotContain(new string('x', 40), line);
             Assert.Contains("Authorization: [REDACTED]", line);
             Assert.Contains("\tWarning\tTest\tEVENT\tsession-1\t", line);
