@@ -24,10 +24,10 @@ public sealed class RegistryReader : IRegistryReader
         string subKeyPath,
         string valueName)
     {
-        // Blank arguments throw ArgumentException before the try, so caller errors are never
-        // turned into a status.
+        // A blank key path or a null value name throws before the try, so caller errors are never
+        // turned into a status; an empty value name reads the key's default value.
         ArgumentException.ThrowIfNullOrWhiteSpace(subKeyPath);
-        ArgumentException.ThrowIfNullOrWhiteSpace(valueName);
+        ArgumentNullException.ThrowIfNull(valueName);
 
         try
         {

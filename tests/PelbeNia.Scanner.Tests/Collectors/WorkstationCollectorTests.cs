@@ -1,4 +1,6 @@
+using Microsoft.Win32;
 using PelbeNia.Scanner.Collectors.MachineFacts;
+using PelbeNia.Scanner.Collectors.Registry;
 using PelbeNia.Scanner.Collectors.Software;
 using PelbeNia.Scanner.Collectors.Workstation;
 using PelbeNia.Scanner.Contracts.Collectors;
@@ -139,5 +141,13 @@ public sealed class WorkstationCollectorTests
         Assert.Null(result.Facts.SerialNumber);
         Assert.Equal("Latitude 7440", result.Facts.Model);
         Assert.Contains(result.Warnings, w => w.Message.Contains("Win32_BIOS") && w.Message.Contains("Invalid class"));
+    }
+
+    [Fact]
+    public void An_empty_value_name_is_a_read_of_the_keys_default_value()
+    {
+        var reader = new RegistryReader();
+
+        Assert.Null(Record.Exception(() => reader.ReadValue(RegistryHive.ClassesRoot, RegistryView.Default, ".txt", "")));
     }
 }
