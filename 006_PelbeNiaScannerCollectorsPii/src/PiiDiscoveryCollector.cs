@@ -144,8 +144,8 @@ public sealed class PiiDiscoveryCollector : CollectorBase
             try
             {
                 // Trailing separators are removed so "C:\Data\" and "C:\Data" give the same root
-                // for IsUnderRoot and relative paths.
-                fullRoot = Path.GetFullPath(_allowedFolders[rootIndex]).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                // for IsUnderRoot and relative paths; a drive root such as "C:\" keeps its separator.
+                fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_allowedFolders[rootIndex]));
             }
             catch (Exception ex) when (ex is ArgumentException or PathTooLongException or NotSupportedException)
             {

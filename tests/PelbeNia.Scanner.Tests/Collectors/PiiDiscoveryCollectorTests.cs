@@ -62,4 +62,16 @@ public sealed class PiiDiscoveryCollectorTests : IDisposable
         Assert.Equal(2, inventory.TotalFilesEnumerated);
         Assert.Contains(result.Warnings, w => w.Code == "pii_scan_truncated");
     }
+
+    [Fact]
+    public async Task A_drive_root_is_searched_as_the_root_itself()
+    {
+        var driveRoot = Path.GetPathRoot(_root)!;
+
+        var result = await new PiiDiscoveryCollector(true, new[] { driveRoot }, maxFilesEnumerated: 1).RunAsync(TestContexts.Device());
+
+        var inventory = Assert.IsType<PiiDiscoveryInventory>(result.Data);
+        Assert.DoesNotContain(result.Warnings, w => w.Code == "pii_allowed_folder_missing");
+        Assert.True(inventory.TotalFoldersSearched >= 1);
+    }
 }
