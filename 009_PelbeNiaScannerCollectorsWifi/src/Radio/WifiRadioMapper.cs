@@ -106,9 +106,16 @@ public static class WifiRadioMapper
         // matters if either bound moves.
         if (frequencyMHz is >= 5925 and < 7125)
         {
-            // 6 GHz numbering starts from 5950 MHz, e.g. 5955 MHz gives round(1.0) = 1.
+            // 5935 MHz is the special-case channel 2.
+            if (Math.Abs(frequencyMHz - 5935) < 1)
+            {
+                return ("6 GHz", 2);
+            }
+
+            // 6 GHz numbering starts from 5950 MHz, e.g. 5955 MHz gives round(1.0) = 1; below
+            // channel 1 the computed channel is dropped, as in the 2.4 GHz band.
             var channel = (int)Math.Round((frequencyMHz - 5950) / 5);
-            return ("6 GHz", channel);
+            return ("6 GHz", channel >= 1 ? channel : null);
         }
 
         if (frequencyMHz is >= 5150 and < 5895)
