@@ -282,12 +282,16 @@ public sealed class UploadRecoveryCoordinator : IUploadRecoveryCoordinator
 
         var uploadStatePath = Path.Combine(sessionDirectory, UploadStateFileName);
 
-        // Reuse an existing idempotency key across relaunches when local state already has one,
-        // rather than minting a fresh key for an identical upload.
+        // Reuse an existing idempotency key across relaunches when local state already has one
+        // for the same content hash, rather than minting a fresh key for an identical upload.
         var existingState = JsonFileStore.Load<UploadStateSnapshot>(uploadStatePath);
         // Reusing the stored key means a resend after a crash cannot produce a second server-side
-        // commit under a new key.
+        // commit under a new key; changed content gets a new key.
         var preparation = UploadPayloadPreparer.Prepare(payload, existingState?.IdempotencyKey);
+        if (existingState is not null && existingState.ContentHash != preparation.ContentHash)
+        {
+            preparation = UploadPayloadPreparer.Prepare(payload, null);
+        }
 
         // Save a pre-send snapshot so a crash/force-quit mid-upload leaves a restart-recoverable
         // record of the payload, key, and hash — the upload token itself is not part of this
