@@ -117,8 +117,9 @@ public sealed class PiiDiscoveryCollector : CollectorBase
         var truncated = false;
 
         // Roots are searched in configured order and the cap is shared, so an early large root can
-        // leave later roots unsearched.
-        for (var rootIndex = 0; rootIndex < _allowedFolders.Count; rootIndex++)
+        // leave later roots unsearched. The loop runs once past the last root, so a cancellation
+        // during the last root's walk still adds the cancellation warning.
+        for (var rootIndex = 0; rootIndex <= _allowedFolders.Count; rootIndex++)
         {
             if (ct.IsCancellationRequested)
             {
@@ -132,7 +133,7 @@ public sealed class PiiDiscoveryCollector : CollectorBase
 
             // Checked after the cancellation test, so a cancelled scan that is also truncated adds
             // the cancellation warning as well.
-            if (truncated)
+            if (truncated || rootIndex == _allowedFolders.Count)
             {
                 break;
             }
