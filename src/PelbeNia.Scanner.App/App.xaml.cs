@@ -1,4 +1,4 @@
-using System;
+using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using PelbeNia.Scanner.App.ViewModels;
 using PelbeNia.Scanner.Core;
@@ -6,13 +6,13 @@ using PelbeNia.Scanner.Storage;
 
 namespace PelbeNia.Scanner.App;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     /// <summary>
     /// Order matters here: the OS gate runs first, then the session sweep, and only then are the
     /// services built and the window shown.
     /// </summary>
-    protected override void OnStartup(System.Windows.StartupEventArgs e)
+    protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         // Operating-system gate: unsupported systems are refused before the window
@@ -20,13 +20,13 @@ public partial class App : System.Windows.Application
         var operatingSystem = OperatingSystemSupport.Detect();
         if (!operatingSystem.IsSupported)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 $"{ScannerBuildInfo.ProductName} does not support this operating system " +
                 $"({operatingSystem.ProductName}, build {operatingSystem.BuildNumber}).\n\n" +
                 "No data has been collected. Please run this tool on Windows 10, Windows 11, or Windows Server 2016/2019/2022/2025.",
                 ScannerBuildInfo.ProductName,
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Warning);
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
             // Exit code 1 marks a refused start. Shutdown does not end this method, so the return
             // is what stops the sweep and service build.
             Shutdown(1);

@@ -1,4 +1,4 @@
-using System;
+using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using PelbeNia.Scanner.Authentication;
 using PelbeNia.Scanner.Api.Http;
@@ -23,9 +23,9 @@ public interface IScannerApiClientFactory
 
 public sealed class HttpScannerApiClientFactory : IScannerApiClientFactory
 {
-    private readonly System.Net.Http.HttpClient _httpClient;
+    private readonly HttpClient _httpClient;
 
-    public HttpScannerApiClientFactory(System.Net.Http.HttpClient httpClient)
+    public HttpScannerApiClientFactory(HttpClient httpClient)
     {
         _httpClient = httpClient;
     }
@@ -53,7 +53,7 @@ public static class CompositionRoot
         var services = new ServiceCollection();
         // A new HttpClient is made on each Build call and shared by every client this factory
         // creates.
-        IScannerApiClientFactory apiClientFactory = new HttpScannerApiClientFactory(new System.Net.Http.HttpClient());
+        IScannerApiClientFactory apiClientFactory = new HttpScannerApiClientFactory(new HttpClient());
         // PELBENIA_SCANNER_API_BASE_URL points the program at another backend, such as the
         // stand-in under stubs/ScannerApiServer.
         var apiBaseUrl = Environment.GetEnvironmentVariable("PELBENIA_SCANNER_API_BASE_URL");
@@ -66,35 +66,35 @@ public static class CompositionRoot
         // already exists.
         services.AddSingleton<ISanitizedLogger>(sp =>
         {
-            var logDir = System.IO.Path.Combine(
+            var logDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "PelbeNiaScanner", "logs");
-            System.IO.Directory.CreateDirectory(logDir);
-            var logPath = System.IO.Path.Combine(logDir, "scanner.log");
+            Directory.CreateDirectory(logDir);
+            var logPath = Path.Combine(logDir, "scanner.log");
             return new FileSanitizedLogger(logPath, sp.GetRequiredService<LogSanitizer>());
         });
         services.AddSingleton<IDeviceSessionAuthorizationService>(sp =>
             new DeviceSessionAuthorizationService(
-                sp.GetRequiredService<PelbeNia.Scanner.Contracts.Api.IScannerApiClient>(),
+                sp.GetRequiredService<IScannerApiClient>(),
                 sp.GetRequiredService<ISanitizedLogger>(),
                 sp.GetRequiredService<LogSanitizer>()));
         services.AddSingleton<IUploadRecoveryCoordinator>(sp =>
         {
-            var sanitizer = sp.GetRequiredService<ISanitizedLogger>();
-            var api = sp.GetRequiredService<PelbeNia.Scanner.Contracts.Api.IScannerApiClient>();
+            var logger = sp.GetRequiredService<ISanitizedLogger>();
+            var api = sp.GetRequiredService<IScannerApiClient>();
             // This UploadService is not registered, so only the coordinator uses it. Elevation is
             // read once, when the coordinator is first resolved.
             return new UploadRecoveryCoordinator(
                 api,
-                new UploadService(api, sanitizer),
+                new UploadService(api, logger),
                 new ProductionSessionDirectoryProvider(ElevationCheck.IsRunningElevated()),
-                sanitizer,
+                logger,
                 sp.GetRequiredService<LogSanitizer>());
         });
         // Elevation is captured once, at first resolve, and does not follow later changes.
         services.AddSingleton<MainViewModel>(sp =>
             new MainViewModel(
-                sp.GetRequiredService<PelbeNia.Scanner.Contracts.Api.IScannerApiClient>(),
+                sp.GetRequiredService<IScannerApiClient>(),
                 sp.GetRequiredService<IDeviceSessionAuthorizationService>(),
                 sp.GetRequiredService<ISanitizedLogger>(),
                 sp.GetRequiredService<LogSanitizer>(),

@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 using PelbeNia.Scanner.Contracts.Api;
 using PelbeNia.Scanner.Core;
@@ -22,7 +21,7 @@ public static class ScannerBuildInfo
     public const ReleaseChannel Channel = ReleaseChannel.Production;
     public const bool IsProductionBuild = true;
 
-    public static readonly System.Collections.Generic.IReadOnlyList<string> SupportedSchemaVersions =
+    public static readonly IReadOnlyList<string> SupportedSchemaVersions =
         new[] { "1.0" };
 
     // Build

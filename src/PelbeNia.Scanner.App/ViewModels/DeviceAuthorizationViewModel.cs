@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
@@ -128,8 +129,8 @@ public sealed class DeviceAuthorizationViewModel : ViewModelBase
 
         try
         {
-            System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo(VerificationUriComplete) { UseShellExecute = true });
+            Process.Start(
+                new ProcessStartInfo(VerificationUriComplete) { UseShellExecute = true });
         }
         catch
         {

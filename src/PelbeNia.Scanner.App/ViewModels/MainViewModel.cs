@@ -3,12 +3,15 @@ using System.Windows;
 using System.Windows.Threading;
 using PelbeNia.Scanner.Authentication;
 using PelbeNia.Scanner.Collectors.ExternalIp;
+using PelbeNia.Scanner.Collectors.MachineFacts;
 using PelbeNia.Scanner.Collectors.Network;
 using PelbeNia.Scanner.Collectors.Pii;
 using PelbeNia.Scanner.Collectors.Server;
 using PelbeNia.Scanner.Collectors.Wifi;
 using PelbeNia.Scanner.Collectors.Workstation;
 using PelbeNia.Scanner.Contracts.Api;
+using PelbeNia.Scanner.Contracts.Payload;
+using PelbeNia.Scanner.Contracts.Session;
 using PelbeNia.Scanner.Core;
 using PelbeNia.Scanner.DeviceIdentity;
 using PelbeNia.Scanner.Logging;
@@ -57,7 +60,7 @@ public sealed class MainViewModel : ViewModelBase
     private void ShowDeviceAuthorization()
     {
         var auth = new DeviceAuthorizationViewModel(_authService,
-            "2.0.4",
+            ScannerBuildInfo.ScannerVersion,
             ScannerBuildInfo.DescribeOperatingSystem(),
             ScannerBuildInfo.DescribeArchitecture(),
             ScannerBuildInfo.SupportedSchemaVersions,
@@ -74,8 +77,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         // Persist upload token to its session directory before showing consent.
         var sessionDir = SessionPaths.GetSessionDirectory(authorized.Grant.ScanSessionId, _runningElevated);
-        var store = new ProtectedTokenStore();
-        store.Save(sessionDir, authorized.Grant.UploadToken, authorized.Grant.UploadTokenExpiresAt);
+        new ProtectedTokenStore().Save(sessionDir, authorized.Grant.UploadToken, authorized.Grant.UploadTokenExpiresAt);
 
         ShowConsent(authorized);
         return Task.CompletedTask;
@@ -243,42 +245,42 @@ public sealed class MainViewModel : ViewModelBase
     /// is false.
     /// </summary>
     private static bool IsTechnicianWifiOnlySession(
-        IReadOnlyList<PelbeNia.Scanner.Contracts.Session.ScanProfile> authorizedProfiles)
+        IReadOnlyList<ScanProfile> authorizedProfiles)
         => authorizedProfiles.Count > 0
            && authorizedProfiles.All(p => p is
-               PelbeNia.Scanner.Contracts.Session.ScanProfile.WifiSnapshot
-               or PelbeNia.Scanner.Contracts.Session.ScanProfile.WifiWalkthrough);
+               ScanProfile.WifiSnapshot
+               or ScanProfile.WifiWalkthrough);
 
     /// <summary>
     /// Unmapped or null join states produce null rather than "unknown", so the field is left out
     /// instead of guessed.
     /// </summary>
-    private static string? MapJoinType(PelbeNia.Scanner.Collectors.MachineFacts.DomainJoinState? joinState)
+    private static string? MapJoinType(DomainJoinState? joinState)
         => joinState switch
         {
-            PelbeNia.Scanner.Collectors.MachineFacts.DomainJoinState.Workgroup => "workgroup",
-            PelbeNia.Scanner.Collectors.MachineFacts.DomainJoinState.DomainJoined => "domain_joined",
-            PelbeNia.Scanner.Collectors.MachineFacts.DomainJoinState.EntraJoined => "entra_joined",
-            PelbeNia.Scanner.Collectors.MachineFacts.DomainJoinState.HybridJoined => "hybrid_joined",
-            PelbeNia.Scanner.Collectors.MachineFacts.DomainJoinState.Unknown => "unknown",
+            DomainJoinState.Workgroup => "workgroup",
+            DomainJoinState.DomainJoined => "domain_joined",
+            DomainJoinState.EntraJoined => "entra_joined",
+            DomainJoinState.HybridJoined => "hybrid_joined",
+            DomainJoinState.Unknown => "unknown",
             _ => null
         };
 
-    private PelbeNia.Scanner.Contracts.Payload.AssessmentData BuildPayload(
-        PelbeNia.Scanner.Authentication.AuthorizedScanSessionGrant session,
+    private AssessmentData BuildPayload(
+        AuthorizedScanSessionGrant session,
         ScanRunResult runResult,
         WorkstationCollector workstationCollector,
         ServerCollector serverCollector)
     {
         PelbeNia.Scanner.Contracts.Payload.DeviceIdentity? deviceIdentity = null;
         // Device identity is built only for device-scope sessions; other scopes send none.
-        if (session.ScanScope == PelbeNia.Scanner.Contracts.Session.ScanScope.Device)
+        if (session.ScanScope == ScanScope.Device)
         {
             string? computerName = null;
             DeviceFingerprintResult? fp = null;
             string? manufacturer = null;
             string? model = null;
-            PelbeNia.Scanner.Collectors.MachineFacts.MachineFacts? machineFacts = null;
+            MachineFacts? machineFacts = null;
 
             // Workstation results take precedence; the server collector is used only when
             // workstation did not complete. If neither completed, the fingerprint stays null and
@@ -287,8 +289,8 @@ public sealed class MainViewModel : ViewModelBase
             {
                 var inputs = workstationCollector.GatherDeviceIdentityInputs();
                 fp = new DeviceFingerprintGenerator().Generate(inputs);
-                manufacturer = PelbeNia.Scanner.Collectors.MachineFacts.IdentityFieldNormalizer.SanitizeOemValue(inputs.Manufacturer);
-                model = PelbeNia.Scanner.Collectors.MachineFacts.IdentityFieldNormalizer.SanitizeOemValue(inputs.Model);
+                manufacturer = IdentityFieldNormalizer.SanitizeOemValue(inputs.Manufacturer);
+                model = IdentityFieldNormalizer.SanitizeOemValue(inputs.Model);
                 if (runResult.Results.TryGetValue("workstation", out var ws) && ws is WorkstationInventory wi)
                 {
                     computerName = wi.MachineFacts?.ComputerName;
@@ -299,8 +301,8 @@ public sealed class MainViewModel : ViewModelBase
             {
                 var inputs = serverCollector.GatherDeviceIdentityInputs();
                 fp = new DeviceFingerprintGenerator().Generate(inputs);
-                manufacturer = PelbeNia.Scanner.Collectors.MachineFacts.IdentityFieldNormalizer.SanitizeOemValue(inputs.Manufacturer);
-                model = PelbeNia.Scanner.Collectors.MachineFacts.IdentityFieldNormalizer.SanitizeOemValue(inputs.Model);
+                manufacturer = IdentityFieldNormalizer.SanitizeOemValue(inputs.Manufacturer);
+                model = IdentityFieldNormalizer.SanitizeOemValue(inputs.Model);
                 if (runResult.Results.TryGetValue("server", out var sv) && sv is ServerInventory si)
                 {
                     computerName = si.MachineFacts?.ComputerName;
@@ -340,7 +342,7 @@ public sealed class MainViewModel : ViewModelBase
         }
 
 
-        return AssessmentDataMapper.Build(session, runResult, deviceIdentity, "2.0.4");
+        return AssessmentDataMapper.Build(session, runResult, deviceIdentity, ScannerBuildInfo.ScannerVersion);
     }
 
     /// <summary>
@@ -353,8 +355,7 @@ public sealed class MainViewModel : ViewModelBase
         _scanCts?.Cancel();
         try
         {
-            var store = new ProtectedTokenStore();
-            store.Delete(sessionDirectory);
+            new ProtectedTokenStore().Delete(sessionDirectory);
         }
         catch
         {

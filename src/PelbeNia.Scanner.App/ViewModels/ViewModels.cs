@@ -1,29 +1,11 @@
-using System;
 using System.Net.Http;
-using System.IO;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using PelbeNia.Scanner.App.Mvvm;
 using PelbeNia.Scanner.Authentication;
 using PelbeNia.Scanner.Branding;
-using PelbeNia.Scanner.Contracts.Api;
 using PelbeNia.Scanner.Contracts.Session;
-using PelbeNia.Scanner.Core;
-using PelbeNia.Scanner.Collectors;
-using PelbeNia.Scanner.Collectors.ExternalIp;
-using PelbeNia.Scanner.Collectors.Network;
-using PelbeNia.Scanner.Collectors.Pii;
-using PelbeNia.Scanner.Collectors.Server;
-using PelbeNia.Scanner.Collectors.Wifi;
-using PelbeNia.Scanner.Collectors.Workstation;
-using PelbeNia.Scanner.DeviceIdentity;
-using PelbeNia.Scanner.Logging;
-using PelbeNia.Scanner.Pairing;
-using PelbeNia.Scanner.Storage;
-using PelbeNia.Scanner.Upload;
-using PelbeNia.Scanner.App.Mvvm;
 
 namespace PelbeNia.Scanner.App.ViewModels;
 
@@ -122,8 +104,8 @@ public sealed class ConsentViewModel : ViewModelBase
 
     // BitmapSource is freezable, so once it has been Freeze()'d in the decode
     // path below XAML can bind to it from any thread.
-    private System.Windows.Media.Imaging.BitmapSource? _tenantLogoImage;
-    public System.Windows.Media.Imaging.BitmapSource? TenantLogoImage
+    private BitmapSource? _tenantLogoImage;
+    public BitmapSource? TenantLogoImage
     {
         get => _tenantLogoImage;
         private set
@@ -136,8 +118,8 @@ public sealed class ConsentViewModel : ViewModelBase
         }
     }
 
-    private System.Windows.Media.Imaging.BitmapSource? _customerLogoImage;
-    public System.Windows.Media.Imaging.BitmapSource? CustomerLogoImage
+    private BitmapSource? _customerLogoImage;
+    public BitmapSource? CustomerLogoImage
     {
         get => _customerLogoImage;
         private set
@@ -173,7 +155,7 @@ public sealed class ConsentViewModel : ViewModelBase
         CustomerLogoImage = await FetchAndDecodeAsync(CustomerLogoUrl).ConfigureAwait(true);
     }
 
-    private async Task<System.Windows.Media.Imaging.BitmapSource?> FetchAndDecodeAsync(string? url)
+    private async Task<BitmapSource?> FetchAndDecodeAsync(string? url)
     {
         try
         {
@@ -197,20 +179,20 @@ public sealed class ConsentViewModel : ViewModelBase
         }
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource? DecodeNativeBitmap(byte[] imageBytes)
+    private static BitmapSource? DecodeNativeBitmap(byte[] imageBytes)
     {
         try
         {
             using var stream = new MemoryStream(imageBytes);
-            var decoder = new System.Windows.Media.Imaging.BitmapImage();
-            decoder.BeginInit();
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
             // OnLoad reads the whole stream during EndInit, so the image no longer needs the
             // stream once the using disposes it.
-            decoder.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            decoder.StreamSource = stream;
-            decoder.EndInit();
-            decoder.Freeze();
-            return decoder;
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.StreamSource = stream;
+            bitmap.EndInit();
+            bitmap.Freeze();
+            return bitmap;
         }
         catch
         {
@@ -218,7 +200,7 @@ public sealed class ConsentViewModel : ViewModelBase
         }
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource? DecodeWebPBitmap(byte[] imageBytes)
+    private static BitmapSource? DecodeWebPBitmap(byte[] imageBytes)
     {
         try
         {
@@ -230,12 +212,12 @@ public sealed class ConsentViewModel : ViewModelBase
 
             // For Bgra32 the stride must be at least width × 4 bytes (100 px wide → 400), and the
             // buffer at least stride × height. Otherwise Create throws and null is returned.
-            var bitmap = System.Windows.Media.Imaging.BitmapSource.Create(
+            var bitmap = BitmapSource.Create(
                 decoded.Width,
                 decoded.Height,
                 dpiX: 96,
                 dpiY: 96,
-                System.Windows.Media.PixelFormats.Bgra32,
+                PixelFormats.Bgra32,
                 palette: null,
                 decoded.Bgra32Pixels,
                 decoded.StrideBytes);
