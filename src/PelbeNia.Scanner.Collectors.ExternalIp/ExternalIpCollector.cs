@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -90,7 +91,7 @@ public sealed class ExternalIpCollector : CollectorBase
 
     private async Task<ProviderQueryResult> QueryProviderAsync(IpLookupProvider provider, CancellationToken ct)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         // Any family other than IPv4 is labelled IPv6; the provider list only holds these two
         // families.
         var versionLabel = provider.ExpectedFamily == AddressFamily.InterNetwork ? "IPv4" : "IPv6";
@@ -161,7 +162,7 @@ public sealed class ExternalIpCollector : CollectorBase
     }
 
     private static ProviderQueryResult Failed(IpLookupProvider provider, string versionLabel,
-        System.Diagnostics.Stopwatch sw, string reason)
+        Stopwatch sw, string reason)
     {
         sw.Stop();
 
@@ -242,20 +243,20 @@ public sealed class ExternalIpCollector : CollectorBase
 
             foreach (var addressGroup in addressGroups)
             {
-                var agreingProviders = addressGroup.Select(r => r.ProviderName).ToArray();
+                var agreeingProviders = addressGroup.Select(r => r.ProviderName).ToArray();
                 // Providers that failed still count in the denominator, so an address is only "all
                 // agreed" when no provider for that version failed or disagreed.
-                var allAgreed = agreingProviders.Length == providersForVersion;
+                var allAgreed = agreeingProviders.Length == providersForVersion;
 
                 detected.Add(new DetectedPublicIp
                 {
                     IpAddress                 = addressGroup.Key,
                     IpVersion                 = versionGroup.Key,
-                    AgreeingProviders         = agreingProviders,
+                    AgreeingProviders         = agreeingProviders,
                     ProvidersQueriedForThisVersion = providersForVersion,
                     AllProvidersAgreed        = allAgreed,
                     ConfidenceScore           = providersForVersion > 0
-                        ? Math.Round((double)agreingProviders.Length / providersForVersion, 2)
+                        ? Math.Round((double)agreeingProviders.Length / providersForVersion, 2)
                         : 0
                 });
             }
@@ -359,16 +360,12 @@ public sealed class ExternalIpCollectorMetadata : ICollectorMetadata
 
     public IReadOnlyList<string> Dependencies { get; } = [];
 
-    /// <summary>
-    /// Some entries are plain strings instead of nameof, so renaming those properties will not
-    /// update this list.
-    /// </summary>
     public IReadOnlyList<string> DataReturned { get; } = new[]
     {
         nameof(ExternalIpInventory.DetectedAddresses),
-        "ProviderResults",
+        nameof(ExternalIpInventory.ProviderResults),
         nameof(ExternalIpInventory.ActiveLocalInterfaceName),
-        "ActiveLocalInterfaceDescription",
-        "DetectedAt"
+        nameof(ExternalIpInventory.ActiveLocalInterfaceDescription),
+        nameof(ExternalIpInventory.DetectedAt)
     };
 }

@@ -1,4 +1,5 @@
 using PelbeNia.Scanner.Contracts.Collectors;
+using PelbeNia.Scanner.Contracts.Session;
 
 namespace PelbeNia.Scanner.Collectors.Pii;
 
@@ -432,7 +433,7 @@ public sealed class PiiDiscoveryCollectorMetadata : ICollectorMetadata
 
     public string CleanupRequirements => "None — read-only filename/metadata enumeration only; no file is ever opened, no content is read, no hash is computed, nothing is written or modified.";
 
-    public PelbeNia.Scanner.Contracts.Session.ScanScope Scope => PelbeNia.Scanner.Contracts.Session.ScanScope.Device;
+    public ScanScope Scope => ScanScope.Device;
 
     public IReadOnlyList<string> SupportedOperatingSystems { get; } =
     [

@@ -86,9 +86,9 @@ internal sealed class ServerCollectorMetadata : ICollectorMetadata
     /// <inheritdoc />
     public IReadOnlyList<string> DataReturned { get; } =
     [
-        "MachineFacts",
-        "InstalledSoftware",
-        "SecurityPosture",
+        nameof(ServerInventory.MachineFacts),
+        nameof(ServerInventory.InstalledSoftware),
+        nameof(ServerInventory.SecurityPosture),
         nameof(ServerInventory.Roles),
         nameof(ServerInventory.BackupSoftware),
         nameof(ServerInventory.SharedFolders),

@@ -149,7 +149,7 @@ public sealed class PacketLossSample
 }
 
 /// <summary>
-/// Suggested walkthrough location-marker labels, per the master spec. Store as plain free-text — a
+/// Suggested walkthrough location-marker labels. Store as plain free-text — a
 /// mixed catalog of suggested defaults plus arbitrary scanner-entered values, not a closed enum, so a
 /// reported problem area is never silently discarded by a caller passing a label this build doesn't
 /// know about.

@@ -35,7 +35,7 @@ public abstract class CollectorBase : ICollector
         }
         catch (Exception ex)
         {
-            // Per FR-1.3: a failing collector must not abort the overall scan.
+            // A failing collector must not abort the overall scan.
             outcome = CollectorOutcome.Failure(
                 new[]
                 {

@@ -6,8 +6,8 @@ namespace PelbeNia.Scanner.Logging;
 
 /// <summary>
 /// File-backed implementation of <see cref="ISanitizedLogger"/>. Every message passes through the
-/// shared <see cref="LogSanitizer"/> before it is appended to the log file, satisfying US5 AC4 and
-/// FR-010 (no secrets / bearer tokens / device codes in logs).
+/// shared <see cref="LogSanitizer"/> before it is appended to the log file, so no
+/// secrets, bearer tokens or device codes reach the log.
 /// </summary>
 public sealed class FileSanitizedLogger : ISanitizedLogger, IDisposable
 {

@@ -3,9 +3,9 @@ using System;
 namespace PelbeNia.Scanner.Logging;
 
 /// <summary>
-/// Structured, diagnostics-only log abstraction (research Item 7). Does NOT reuse
+/// Structured, diagnostics-only log abstraction. Does NOT reuse
 /// the existing evidence-file writer. Every implementation passes log output through
-/// <see cref="LogSanitizer"/> before anything is persisted (FR-010, SC-011).
+/// <see cref="LogSanitizer"/> before anything is persisted.
 /// </summary>
 public interface ISanitizedLogger
 {

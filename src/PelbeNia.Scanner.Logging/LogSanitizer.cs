@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace PelbeNia.Scanner.Logging;
 
 /// <summary>
-/// Shared sanitization rule (research Item 10). Replaces known secret values registered via
+/// Shared sanitization rule. Replaces known secret values registered via
 /// <see cref="RegisterSecret"/> with <c>[REDACTED]</c>, and additionally redacts any
 /// Authorization header value and any long token-shaped string.
 /// </summary>

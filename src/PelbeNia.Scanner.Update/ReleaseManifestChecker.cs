@@ -57,12 +57,12 @@ public sealed class ReleaseManifestChecker : IReleaseManifestChecker
             "MANIFEST_ENDPOINT_ORPHANED",
             $"CheckAsync({channel}) was called against a '{_apiClient.GetType().Name}' client, expecting " +
             $"publisher '{_expectedPublisher}' / download host '{_expectedDownloadHost}', but the " +
-            "authoritative contract v1.0 defines no release-manifest endpoint (discovered inconsistency #2) — there is nothing to call.");
+            "authoritative contract v1.0 defines no release-manifest endpoint — there is nothing to call.");
 
         // The method is not async, so this throws at the call site before any Task exists; callers
         // never get a faulted task to await.
         throw new NotSupportedException(
             "ReleaseManifestChecker.CheckAsync has no corresponding server endpoint in contract v1.0 " +
-            "(discovered inconsistency #2) and must not be called from the live flow. CompositionRoot never registers this class for that reason.");
+            "and must not be called from the live flow. CompositionRoot never registers this class for that reason.");
     }
 }

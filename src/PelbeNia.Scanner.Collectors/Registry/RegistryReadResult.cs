@@ -4,7 +4,7 @@ namespace PelbeNia.Scanner.Collectors.Registry;
 /// Result of reading a single registry value through <see cref="IRegistryReader"/>.
 ///
 /// A Collector treats each outcome below as a distinct, non-fatal branch
-/// (per FR-1.3's "continue with partial results" model):
+/// (it continues with partial results):
 ///
 /// - <see cref="RegistryReadStatus.NotFound"/>   : key or value does not exist for this endpoint
 /// - <see cref="RegistryReadStatus.AccessDenied"/>: permission/elevation issue, not a collector fault

@@ -14,7 +14,7 @@ namespace PelbeNia.Scanner.Collectors.Registry;
 /// - Any other registry I/O or corrupt-hive failure  → <c>Error</c>
 ///
 /// None of these exceptions propagate out of this type; callers only see
-/// the returned status, consistent with FR-1.3/FR-10.6.
+/// the returned status.
 /// </summary>
 public sealed class RegistryReader : IRegistryReader
 {

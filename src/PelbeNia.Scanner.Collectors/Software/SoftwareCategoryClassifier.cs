@@ -1,7 +1,7 @@
 namespace PelbeNia.Scanner.Collectors.Software;
 
 /// <summary>
-/// Classifies an installed-software entry into a broad category per FR-5.2,
+/// Classifies an installed-software entry into a broad category,
 /// by matching fixed keywords against the combined display name and publisher.
 /// Matching is case-insensitive substring matching. Categories are evaluated
 /// in the order listed in this file.

@@ -6,25 +6,23 @@ using PelbeNia.Scanner.Contracts.Collectors;
 namespace PelbeNia.Scanner.Collectors.Software;
 
 /// <summary>
-/// Pure normalization logic for installed-software inventory (FR-5.1, FR-5.2).
+/// Pure normalization logic for installed-software inventory.
 ///
-/// Reads the same three uninstall-hive branches FR-5.1 requires -- HKLM 64-bit,
+/// Reads the three uninstall-hive branches -- HKLM 64-bit,
 /// HKLM 32-bit via WOW6432Node, and HKCU -- through
-/// <see cref="IUninstallKeySource"/> (raw registry access lives there, per
-/// FR-10.5). Each raw row is then filtered and mapped to a
+/// <see cref="IUninstallKeySource"/> (raw registry access lives there). Each raw row is then filtered and mapped to a
 /// <see cref="SoftwareEntry"/>:
-/// - Rows without a display name are skipped (FR-5.2's "blank display name
-///   dropping"). Such rows can occur for phantom/orphan entries.
+/// - Rows without a display name are skipped. Such rows can occur for phantom/orphan entries.
 /// - KB-style subkeys (e.g. KB5034441) and rows with a non-empty ParentKeyName
 ///   (update/component rows) are skipped, since they represent hotfixes rather
 ///   than installed applications.
 /// - A blank or unparseable InstallDate is left null.
-/// - Category is assigned from the name/publisher pair (FR-5.2).
+/// - Category is assigned from the name/publisher pair.
 ///
-/// Deduplication (FR-5.1, "prefer 64-bit when duplicated") is also applied
+/// Deduplication ("prefer 64-bit when duplicated") is also applied
 /// here.
 ///
-/// The behavior of per-subkey open/access failures follows FR-1.3's model:
+/// The behavior of per-subkey open/access failures follows the collectors' model:
 /// one hive failing is a recorded <see cref="CollectorWarning"/>, not a
 /// fatal error. This type returns both the normalized entries and the
 /// warnings so the collector can record them in
@@ -45,7 +43,7 @@ public sealed class SoftwareInventoryNormalizer
 
     // KB updates appear as subkeys named e.g. "KB5034441". Installed applications
     // have GUID subkeys instead. Filtering them keeps the inventory to genuinely
-    // user-facing software (FR-5.2 intent).
+    // user-facing software.
     private static readonly Regex KbPattern = new(
         @"^KB\d{6,7}$",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
@@ -127,7 +125,7 @@ public sealed class SoftwareInventoryNormalizer
         string sourceTag,
         string architecture)
     {
-        // FR-5.2: skip rows with no display name.
+        // Skip rows with no display name.
         if (string.IsNullOrWhiteSpace(row.DisplayName))
         {
             return null;
@@ -192,8 +190,8 @@ public sealed class SoftwareInventoryNormalizer
 
     /// <summary>
     /// Collapses entries shared across branch locations, preferring the 64-bit
-    /// hive record when the same name/publisher/version appears in more than one
-    /// (FR-5.1). The losing copies' sources are merged into InventorySource so
+    /// hive record when the same name/publisher/version appears in more than one.
+    /// The losing copies' sources are merged into InventorySource so
     /// the merge is traceable.
     /// </summary>
     private static IReadOnlyList<SoftwareEntry> Deduplicate(List<SoftwareEntry> entries)

@@ -5,7 +5,7 @@ namespace PelbeNia.Scanner.Collectors.Software;
 /// <summary>
 /// Result of <see cref="SoftwareInventoryNormalizer.Collect"/>: the normalized
 /// entries plus any per-hive/per-subkey warnings encountered along the way
-/// (per FR-1.3's "continue with partial results" model).
+/// (the collector continues with partial results).
 /// </summary>
 public sealed class SoftwareInventoryResult
 {

@@ -5,8 +5,8 @@ namespace PelbeNia.Scanner.Collectors.Software;
 /// <summary>
 /// Result of reading one uninstall-hive branch through
 /// <see cref="IUninstallKeySource"/>: the rows readable from that branch plus
-/// any per-subkey/per-hive warnings encountered (per FR-1.3's "continue with
-/// partial results" model).
+/// any per-subkey/per-hive warnings encountered (the collector continues
+/// with partial results).
 /// </summary>
 public sealed class UninstallKeySourceResult
 {

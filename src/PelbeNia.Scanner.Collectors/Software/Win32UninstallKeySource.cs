@@ -5,11 +5,11 @@ namespace PelbeNia.Scanner.Collectors.Software;
 
 /// <summary>
 /// Registry-backed <see cref="IUninstallKeySource"/>: the only place the
-/// Software Inventory collector actually touches the registry (per FR-10.5,
-/// installed-software registry reads belong to the collector, not to
+/// Software Inventory collector actually touches the registry (installed-software
+/// registry reads belong to the collector, not to
 /// <c>RegistryReader</c> or the domain layer).
 ///
-/// Per FR-1.3's granular-failure model, an unreadable hive or an
+/// Following the collectors' granular-failure model, an unreadable hive or an
 /// unreadable/corrupt subkey is reported as a <see cref="CollectorWarning"/>
 /// rather than thrown, so the rest of the branch's rows (and the other two
 /// branches) are still returned. A hive that simply does not exist, or an
@@ -28,7 +28,7 @@ public sealed class Win32UninstallKeySource : IUninstallKeySource
         var rows = new List<UninstallKeyRow>();
 
         // Open the hive branch, recording failures as warnings rather than
-        // throwing (FR-1.3 model).
+        // throwing.
         try
         {
             using var baseKey = RegistryKey.OpenBaseKey(hive, view);
