@@ -515,10 +515,9 @@ public sealed class MockScannerApiClient : IScannerApiClient
             session.UploadTokenHash = HashSecret(uploadToken);
             session.PendingRawUploadTokenForNextPoll = uploadToken;
 
-            var scenario = session.Scenario;
             // UploadTokenExpiredAtUpload gets a one-second lifetime, measured on the injected
             // TimeProvider, so a fake clock can advance past it deterministically.
-            session.UploadTokenExpiresAt = scenario == MockScenario.UploadTokenExpiredAtUpload
+            session.UploadTokenExpiresAt = session.Scenario == MockScenario.UploadTokenExpiredAtUpload
                 ? now.AddSeconds(1)
                 : now.AddMinutes(60);
             session.CurrentStatus = SessionStatus.Paired;
@@ -561,15 +560,15 @@ public sealed class MockScannerApiClient : IScannerApiClient
     /// <summary>
     /// Hand-mapped structural checks of the v1 assessment data.
     /// </summary>
-    private static IReadOnlyList<string> ValidateAssessmentDataStructure(Contracts.Payload.AssessmentData data)
+    private static IReadOnlyList<string> ValidateAssessmentDataStructure(AssessmentData data)
     {
         var errors = new List<string>();
 
         // This is an exact ordinal match; "1.0.0" or "1" fail. A null version fails and appears as
         // empty inside the message.
-        if (data.SchemaVersion != "1.0")
+        if (data.SchemaVersion != SupportedSchemaVersion)
         {
-            errors.Add("schema_version must equal \"1.0\" (got '" + data.SchemaVersion + "').");
+            errors.Add($"schema_version must equal \"{SupportedSchemaVersion}\" (got '" + data.SchemaVersion + "').");
         }
 
         if (string.IsNullOrWhiteSpace(data.ScannerVersion))

@@ -168,16 +168,16 @@ public sealed class WifiSampler : IDisposable
             : bssEntries.FirstOrDefault(e => string.Equals(e.Bssid, connectionInfo.Bssid, StringComparison.OrdinalIgnoreCase));
 
         int? estimatedDbm;
-        bool saysDirectRssi;
+        bool dbmFromDirectRssi;
         if (matchingEntry is not null)
         {
             estimatedDbm = matchingEntry.RssiDbm;
-            saysDirectRssi = true;
+            dbmFromDirectRssi = true;
         }
         else
         {
             estimatedDbm = EstimateDbmFromQuality(connectionInfo.SignalQualityPercent);
-            saysDirectRssi = false;
+            dbmFromDirectRssi = false;
         }
 
         var (band, channel) = matchingEntry is null
@@ -200,7 +200,7 @@ public sealed class WifiSampler : IDisposable
             Bssid = connectionInfo.Bssid,
             SignalQualityPercent = connectionInfo.SignalQualityPercent,
             EstimatedSignalStrengthDbm = estimatedDbm,
-            DbmFromDirectRssiReading = saysDirectRssi,
+            DbmFromDirectRssiReading = dbmFromDirectRssi,
             RadioTypeCode = connectionInfo.PhyTypeCode,
             RadioType = WifiRadioMapper.DescribeRadioType(connectionInfo.PhyTypeCode),
             Channel = channel,
@@ -270,11 +270,11 @@ public sealed class WifiSampler : IDisposable
         // several access points on a channel counts several times.
         return visibleBssids
             .Where(b => b.Channel is not null && b.Band is not null)
-            .GroupBy(b => (b.Channel!.Value, b.Band!))
+            .GroupBy(b => (Channel: b.Channel!.Value, Band: b.Band!))
             .Select(g => new WifiChannelUsage
             {
-                Channel = g.Key.Item1,
-                Band = g.Key.Item2,
+                Channel = g.Key.Channel,
+                Band = g.Key.Band,
                 VisibleNetworkCount = g.Count()
             })
             .OrderBy(c => c.Band)

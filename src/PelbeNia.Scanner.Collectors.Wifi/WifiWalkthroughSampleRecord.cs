@@ -1,4 +1,3 @@
-using PelbeNia.Scanner.Collectors.Wifi;
 using PelbeNia.Scanner.Collectors.Wifi.Network;
 using PelbeNia.Scanner.Collectors.Wifi.Radio;
 
