@@ -4,11 +4,10 @@ using System.Text;
 namespace PelbeNia.Scanner.DeviceIdentity;
 
 /// <summary>
-/// Diese Datei enthaelt den stabilen Geraete-Fingerprint-Generator fuer Scanner-Inventory.
-/// Der Generator liest keine Systeminformationen direkt aus, sondern verarbeitet nur bereits
-/// gesammelte und normalisierbare Hardware-IDs zu einem kontrollierten Hash. Fehlende Werte
-/// oder generische Hersteller-Platzhalter fuehren nicht zu einer falschen starken Identitaet,
-/// sondern zu einer expliziten Fallback-Kaskade.
+/// The stable device fingerprint generator for the scanner inventory. It reads no system
+/// information itself; it only turns hardware ids that were already collected and can be
+/// normalized into a controlled hash. Missing values or generic manufacturer placeholders do not
+/// yield a false strong identity but an explicit fallback cascade.
 /// </summary>
 public sealed class DeviceFingerprintGenerator
 {
@@ -56,8 +55,8 @@ public sealed class DeviceFingerprintGenerator
             : mac is not null ? FingerprintTier.MacAddress
             : FingerprintTier.None;
 
-        // Der festgelegte Vorbereitungsstring versieht jeden normalisierten Wert mit eigenem
-        // Label und Trennzeichen ("fp-v1|serial=...|bios_uuid=...|...|mac=").
+        // The fixed preimage gives each normalized value its own label and separator
+        // ("fp-v1|serial=...|bios_uuid=...|...|mac=").
         var preimage = $"fp-v{FingerprintVersion}|serial={serial ?? string.Empty}|bios_uuid={biosUuid ?? string.Empty}|manufacturer={manufacturer ?? string.Empty}|model={model ?? string.Empty}|mac={mac ?? string.Empty}";
         var hash = HashHex(preimage);
 

@@ -1,17 +1,16 @@
 namespace PelbeNia.Scanner.DeviceIdentity;
 
 /// <summary>
-/// Diese Datei enthaelt die rohen Eingabewerte fuer die Fingerprint-Erzeugung.
-/// Generic-Values-Filterung und Normalisierung liegen bewusst nicht beim Aufrufer,
-/// sondern im Generator selbst, damit die Fallback-Kaskade auf genau derselben
-/// bereinigten Datenbasis arbeitet wie die Hash-Erzeugung danach.
+/// The raw input values for fingerprint generation. Filtering generic values and normalizing
+/// deliberately happen in the generator, not at the caller, so the fallback cascade works on
+/// exactly the same cleaned data as the hash that follows.
 /// </summary>
 public sealed class DeviceFingerprintInputs
 {
-    // Primaer-Identifikation fuer Hardware mit aussagekraeftiger Seriennummer.
+    // Primary identification for hardware with a meaningful serial number.
     public string? SerialNumber { get; init; }
 
-    // Fallback-Identifikation, falls die Seriennummer leer oder ein Hersteller-Platzhalterwert ist.
+    // Fallback identification when the serial number is empty or a manufacturer placeholder.
     public string? BiosUuid { get; init; }
 
     /// <summary>
@@ -22,6 +21,6 @@ public sealed class DeviceFingerprintInputs
 
     public string? Model { get; init; }
 
-    // Letzte starke Identifikation ausserhalb von Seriennummer/BIOS-UUID. Fliesst nur in den Hash ein.
+    // Last strong identification besides serial number and BIOS UUID. Only enters the hash.
     public string? PrimaryMacAddress { get; init; }
 }

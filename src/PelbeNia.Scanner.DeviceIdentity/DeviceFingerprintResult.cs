@@ -1,15 +1,15 @@
 namespace PelbeNia.Scanner.DeviceIdentity;
 
 /// <summary>
-/// Diese Datei enthaelt das Ergebnis der stabilen Geraete-Fingerprint-Erzeugung.
-/// Es enthaelt nur den SHA-256-Hex-Hash, nicht die Rohwerte.
+/// The result of the stable device fingerprint generation. It holds only the SHA-256 hex hash,
+/// not the raw values.
 /// </summary>
 public sealed class DeviceFingerprintResult
 {
-    // Lowercase-Hex-SHA-256 ueber den Vorbereitungsstring aller normalisierten Werte.
+    // Lowercase hex SHA-256 over the preimage of all normalized values.
     public required string FingerprintHash { get; init; }
 
-    // Versions-Tag des verwendeten Fingerprint-Schemas (z.B. "1").
+    // Version tag of the fingerprint scheme used (e.g. "1").
     public required string FingerprintVersion { get; init; }
 
     public required FingerprintTier TierUsed { get; init; }

@@ -1,22 +1,21 @@
 namespace PelbeNia.Scanner.DeviceIdentity;
 
 /// <summary>
-/// Diese Datei enthaelt die fixe Fallback-Kaskade fuer die Geraete-Fingerprint-Erzeugung.
-/// Die Reihenfolge ist fachlich bewusst so gewaehlt und nicht nachtraeglich zu sortieren:
-/// Seriennummer ist der staerkste stabile Hardwareanker, BIOS-UUID der naechste, die
-/// Netzwerkkarten-Adresse nur als letzte Eskalationsstufe (hier nur als Hash verwendet).
+/// The fixed fallback cascade for device fingerprint generation. The order is chosen on purpose
+/// and must not be re-sorted: the serial number is the strongest stable hardware anchor, the BIOS
+/// UUID the next, the network adapter address only the last step (used here only in the hash).
 /// </summary>
 public enum FingerprintTier
 {
-    // Primaer: Seriennummer klar verfuegbar und nicht Platzhalter.
+    // Primary: the serial number is clearly available and not a placeholder.
     SerialNumber = 0,
 
-    // Fallback: Seriennummer fehlt/generisch, BIOS-UUID klar verfuegbar und nicht Platzhalter.
+    // Fallback: the serial number is missing or generic, the BIOS UUID is clearly available and not a placeholder.
     BiosUuid = 1,
 
-    // Letzte Eskalation: primaere MAC-Adresse verfuegbar und nicht generisch.
+    // Last step: the primary MAC address is available and not generic.
     MacAddress = 2,
 
-    // Kein verlaesslicher Wert verfuegbar.
+    // No reliable value is available.
     None = 3
 }
