@@ -22,7 +22,7 @@ public static class ScannerBuildInfo
     public const bool IsProductionBuild = true;
 
     public static readonly IReadOnlyList<string> SupportedSchemaVersions =
-        new[] { "1.0" };
+        new[] { AssessmentDataMapper.SchemaVersion };
 
     // Build
     public const string ScannerBuild = "production";

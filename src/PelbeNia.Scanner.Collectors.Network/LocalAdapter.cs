@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 
 namespace PelbeNia.Scanner.Collectors.Network;
 
@@ -26,7 +27,7 @@ public sealed record LocalAdapter(string AdapterId, string Description, AdapterK
         NetworkInterface.GetAllNetworkInterfaces()
             .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
             .SelectMany(nic => nic.GetIPProperties().UnicastAddresses
-                .Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
                 .Select(a => new LocalAdapter(nic.Id, nic.Description, Classify(nic.NetworkInterfaceType, nic.Name, nic.Description), a.Address, a.PrefixLength)))
             .ToArray();
 

@@ -77,7 +77,7 @@ public sealed class NetworkCollectorOptions
     public bool IncludeContainerAdapters { get; init; }
 
     /// <summary>
-    /// Adapter ids (<c>UniversalScanCore.NetworkAdapterInventoryItem.AdapterId</c>) the operator has
+    /// Adapter ids (<see cref="LocalAdapter.AdapterId"/>) the operator has
     /// explicitly approved for scanning. Required in addition to the per-category Include* flags
     /// above before any VPN/virtual/container adapter is actually scanned — both gates must pass.
     /// </summary>

@@ -3,8 +3,7 @@ using System;
 namespace PelbeNia.Scanner.Logging;
 
 /// <summary>
-/// Structured, diagnostics-only log abstraction. Does NOT reuse
-/// the existing evidence-file writer. Every implementation passes log output through
+/// Structured, diagnostics-only log abstraction. Every implementation passes log output through
 /// <see cref="LogSanitizer"/> before anything is persisted.
 /// </summary>
 public interface ISanitizedLogger

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Text.Json;
 using PelbeNia.Scanner.Contracts.Api.Validation;
 using PelbeNia.Scanner.Contracts.Payload;
 using PelbeNia.Scanner.Contracts.Session;
@@ -89,9 +91,9 @@ public static class PayloadValidator
     private static bool LooksLikeJsonObject(object value)
     {
         // A non-null, non-primitive, non-list instance is treated as valid.
-        if (value is System.Text.Json.JsonElement element)
+        if (value is JsonElement element)
         {
-            return element.ValueKind == System.Text.Json.JsonValueKind.Object;
+            return element.ValueKind == JsonValueKind.Object;
         }
 
         if (value is string || value is bool || value.GetType().IsPrimitive)
@@ -101,7 +103,7 @@ public static class PayloadValidator
 
         // Dictionaries are enumerable too; this exclusion keeps them passing as JSON objects while
         // lists and arrays fail.
-        if (value is System.Collections.IEnumerable && value is not System.Collections.IDictionary)
+        if (value is IEnumerable && value is not IDictionary)
         {
             return false;
         }
