@@ -12,7 +12,7 @@ namespace PelbeNia.Scanner.Collectors.Workstation;
 public sealed class WorkstationInventory
 {
     /// <summary>Machine-level facts collected during every scan.</summary>
-    public required PelbeNia.Scanner.Collectors.MachineFacts.MachineFacts MachineFacts { get; init; }
+    public required MachineFacts.MachineFacts MachineFacts { get; init; }
 
     /// <summary>Full software inventory.</summary>
     public required IReadOnlyList<SoftwareEntry> Software { get; init; }
